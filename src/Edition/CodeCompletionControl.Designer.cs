@@ -1,0 +1,63 @@
+namespace LambdaGUI.Edition
+{
+    partial class CodeCompletionControl
+    {
+        /// <summary> 
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary> 
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+                this.DoDispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        /// <summary> 
+        /// Required method for Designer support - do not modify 
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.shitListBox1 = new LambdaGUI.Edition.CodeCompletionListBox();
+            this.SuspendLayout();
+            // 
+            // shitListBox1
+            // 
+            this.shitListBox1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right)));
+            this.shitListBox1.FormattingEnabled = true;
+            this.shitListBox1.IntegralHeight = false;
+            this.shitListBox1.Location = new System.Drawing.Point(3, 3);
+            this.shitListBox1.Margin = new System.Windows.Forms.Padding(0);
+            this.shitListBox1.Name = "shitListBox1";
+            this.shitListBox1.Size = new System.Drawing.Size(212, 131);
+            this.shitListBox1.TabIndex = 1;
+            // 
+            // CodeCompletionControl
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.Controls.Add(this.shitListBox1);
+            this.Name = "CodeCompletionControl";
+            this.Size = new System.Drawing.Size(218, 137);
+            this.ResumeLayout(false);
+
+        }
+
+        #endregion
+
+        private CodeCompletionListBox shitListBox1;
+    }
+}

@@ -1,0 +1,80 @@
+using System;
+using System.ComponentModel;
+using System.Windows.Forms;
+using LambdaGUI.Utils;
+using TreeLanguage.Core.Declarations;
+using PopupControl;
+using Utilities;
+
+namespace LambdaGUI.Edition
+{
+	public partial class CodeCompletionControl : UserControl
+	{
+		public CodeCompletionControl()
+		{
+			InitializeComponent();
+		}
+
+		public CodeCompletionListBox ListBox => shitListBox1;
+
+		public TokenEditor Editor
+		{
+			get => shitListBox1.Editor;
+			set => SetEditor(value);
+		}
+
+		/// <summary>
+		/// Holds one subscription per editor, keyed by that editor, so changing editors disposes
+		/// only the old subscription.
+		/// </summary>
+		private readonly DisposableMap Disposables = new DisposableMap();
+
+		private void DoDispose()
+		{
+			Disposables.Dispose();
+		}
+
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			base.OnKeyDown(e);
+		}
+
+		private void SetEditor(TokenEditor value)
+		{
+			if (shitListBox1.Editor != value)
+			{
+				// The old editor's subscription is removed before the new one is set, so a
+				// replaced editor cannot keep filtering this list.
+				if (shitListBox1.Editor != null)
+				{
+					Disposables.RemoveAndDispose(shitListBox1.Editor);
+				}
+				shitListBox1.Editor = value;
+				if (shitListBox1.Editor != null)
+				{
+					Disposables.Add(shitListBox1.Editor,
+						Editor.EditedTextProperty.Subscribe(EditedTextChanged));
+				}
+			}
+		}
+
+		private void EditedTextChanged(ColoredString editedText)
+		{
+			// Filtering only happens while the popup is visible; text typed while it is hidden is
+			// ignored.
+			if (this.Visible && editedText != null)
+			{
+				shitListBox1.FilterItems((string)editedText);
+			}
+		}
+
+		protected override void WndProc(ref Message m)
+		{
+			// Lets the hosting popup handle resize messages first, so the popup can be resized by
+			// dragging this control's edges.
+			if ((Parent as Popup)?.ProcessResizing(ref m) == true)
+				return;
+			base.WndProc(ref m);
+		}
+	}
+}

@@ -1,0 +1,16 @@
+using TreeLanguage.Core;
+using TreeLanguage.Core.EnvironmentManager;
+
+namespace LambdaGUI.LambdaTokens
+{
+    /// <summary>
+    /// Shows a boolean literal as "true" or "false".
+    /// </summary>
+    public class BooleanToken : LambdaToken
+    {
+        public BooleanToken(Page<ICodedTopElement> envPage, ILiteralTerm<bool> term) : 
+            base(envPage, term, term.Value ? "true" : "false", LambdaColor.Literal)
+        {
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using TreeLanguage.Core;
+using TreeLanguage.Core.EnvironmentManager;
+
+namespace LambdaGUI.LambdaTokens
+{
+    /// <summary>
+    /// Shows the term's label, so the text is the literal as written, not a reformatted number.
+    /// </summary>
+    public class NumberToken : LambdaToken
+    {
+        public NumberToken(Page<ICodedTopElement> envPage, ILiteralTerm<double> term)
+            : base(envPage, term, term.Label, LambdaColor.Number)
+        {
+
+        }
+    }
+}
