@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 using LambdaGUI.Utils;
-using TreeLanguage.Core.Declarations;
 using PopupControl;
 using Utilities;
 

@@ -14,7 +14,7 @@ using LambdaGUI.Dummy;
 using LambdaGUI.Edition;
 using TreeLanguage.Core;
 using TreeLanguage.Core.TypeChecking;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 
 namespace LambdaGUI.Forms
 {

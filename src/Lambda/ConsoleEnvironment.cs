@@ -9,7 +9,6 @@ using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Parsing;
 using TreeLanguage.Utils;
 
-using LambdaGUI.Editing;
 using LambdaGUI.Forms;
 using LambdaGUI.Utils;
 

@@ -2,7 +2,7 @@ using LambdaGUI.Dummy;
 using LambdaGUI.Utils;
 using System.Linq;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 using Utilities;
 
 namespace LambdaGUI.LambdaTokens

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Utils;
 using Utilities;

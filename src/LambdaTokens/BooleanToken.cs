@@ -1,5 +1,5 @@
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 
 namespace LambdaGUI.LambdaTokens
 {

@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Utilities.Extensions;
-using Utilities.Extensions.Visitors;
-using TreeLanguage;
 using TreeLanguage.Core;
 using TreeLanguage.Core.TypeChecking;
 using Utilities;
-using TreeLanguage.Core.EnvironmentManager;
-using Utilities.Graphs;
-using Utilities.AbstractSyntax;
-using Utilities.Extensions.Lists;
+using static TreeLanguage.Core.EnvironmentManager;
 using LambdaGUI.Utils;
 using LambdaGUI.Dummy;
 

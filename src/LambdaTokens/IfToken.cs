@@ -1,13 +1,7 @@
-using Utilities.Extensions.Visitors;
-using Utilities.AbstractSyntax;
 using TreeLanguage.Core;
-using Utilities.Extensions;
-using TreeLanguage;
 using TreeLanguage.Core.TypeChecking;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 using Utilities;
-using Utilities.Graphs;
-using Utilities.Extensions.Lists;
 using LambdaGUI.Utils;
 using LambdaGUI.Dummy;
 

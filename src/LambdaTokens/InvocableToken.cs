@@ -1,15 +1,9 @@
 using Utilities;
-using Utilities.Extensions;
-using Utilities.Extensions.Visitors;
-using Utilities.AbstractSyntax;
-using TreeLanguage;
 using TreeLanguage.Core;
 using TreeLanguage.Core.TypeChecking;
-using TreeLanguage.Core.Type.Implementation;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 using System;
 using System.Linq;
-using Utilities.Graphs;
 using LambdaGUI.Utils;
 using LambdaGUI.Dummy;
 

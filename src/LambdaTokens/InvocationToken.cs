@@ -1,7 +1,7 @@
 using System;
 using LambdaGUI.Dummy;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Parsing;
 using Utilities;
@@ -33,7 +33,7 @@ namespace LambdaGUI.LambdaTokens
             if (ReferenceEquals(child, this.FunctionToken))
             {
                 // Index 0 puts the new argument before all existing ones.
-                TypeChecking.EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Term).Insert(0);
+                EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Term).Insert(0);
                 return;
             }
 

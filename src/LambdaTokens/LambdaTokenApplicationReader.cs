@@ -1,6 +1,5 @@
-using TreeLanguage;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 
 namespace LambdaGUI.LambdaTokens
 {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using LambdaGUI.Dummy;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Parsing;
 using Utilities;

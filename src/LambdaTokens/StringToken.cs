@@ -1,8 +1,7 @@
 using System;
 using Utilities;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
-using TreeLanguage.Core.Lexing;
+using static TreeLanguage.Core.EnvironmentManager;
 using TreeLanguage.Core.Runtime;
 using TreeLanguage.Parsing;
 using LambdaGUI.Dummy;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using LambdaGUI.Dummy;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
+using static TreeLanguage.Core.EnvironmentManager;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Parsing;
 using Utilities;
@@ -122,20 +122,20 @@ namespace LambdaGUI.LambdaTokens
         {
             var i = this.ItemTokens.IndexOf(child);
             // Insertion goes through the editable composite origin so related code is updated too.
-            TypeChecking.EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Struct).Insert(i);
+            EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Struct).Insert(i);
         }
         public override void InsertAfterChild(LambdaToken child)
         {
             // After the bracket means index 0; after member k means k+1.
             var i = ReferenceEquals(child, this.OpenBracketToken) ? 0 : this.ItemTokens.IndexOf(child) + 1;
-            TypeChecking.EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Struct).Insert(i);
+            EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Struct).Insert(i);
         }
         public override void RemoveChild(LambdaToken child)
         {
             // A struct must keep at least one member.
             if (this.ItemTokens.Count == 1) throw new InvalidOperationException("Cannot remove last member.");
             var i = this.ItemTokens.IndexOf(child);
-            TypeChecking.EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Struct).RemoveAt(i);
+            EditableCompositeOrigin.GetIntegratedEditable(this.EnvPage, this.Struct).RemoveAt(i);
         }
         public override void MoveChild(LambdaToken child, bool forward)
         {

@@ -1,8 +1,6 @@
 using LambdaGUI.Dummy;
 using TreeLanguage.Core;
-using TreeLanguage.Core.EnvironmentManager;
-using TreeLanguage.Core.Expansion;
-using TreeLanguage.Core.Types;
+using static TreeLanguage.Core.EnvironmentManager;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Parsing;
 using Utilities;

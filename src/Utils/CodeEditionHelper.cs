@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using TreeLanguage.Core;
 using TreeLanguage.Parsing;
-using LambdaGUI.Popup;
 using Utilities;
 using WeifenLuo.WinFormsUI.Docking;
 using TreeLanguage.Core.TypeChecking;

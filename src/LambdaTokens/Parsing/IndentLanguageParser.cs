@@ -1,20 +1,15 @@
-using Drawing.Primitive;
 
 using System.IO;
 
 using TreeLanguage.Core;
 using TreeLanguage.Parsing;
 
-using TreeShape.Core;
-using TreeShape.Payload;
 
 using Utilities;
 
-using static TreeShape.Core.IndentNode;
 
 namespace LambdaGUI.LambdaTokens.Parsing
 {
-    using SyntaxCore;
 
     /// <summary>
     /// Turns indented source text into IndentNode trees; a keyword character at the start of a line
