@@ -5,9 +5,7 @@ using TreeLanguage.Utils;
 namespace LambdaGUI.Edition
 {
     using System.Windows.Forms;
-    using TreeLanguage.Core.Compilation;
     using TreeLanguage.Core.Runtime;
-    using TreeLanguage.Core.Syntax;
 
     /// <summary>
     /// Tells whether editing is about to commit, along with the value parsed from the text.

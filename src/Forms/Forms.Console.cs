@@ -166,7 +166,7 @@ namespace LambdaGUI.Forms
                 if (text.Trim().StartsWith("^"))
                 {
                     var type = TreeLanguage.Core.TypeChecking.GlobalType.Independize(
-                        TypeCompiler.CompileGlobal(text.Substring(1))
+                        TypeCompiler.CompileGlobal(text.Trim().Substring(1))
                     );
 
                     using (var context = CreateContext())

@@ -34,6 +34,13 @@ namespace LambdaGUI.Lambda
 		static ConsoleEnvironment()
 		{
 			_Builder = TypeEnvironment.ToBuilder(BuiltInEnvironment.Instance);
+			_Builder.Add("Environment.Edit", TypeCompiler.CompileGlobal("(String) -> Action Void"), EnvironmentEdit);
+			_Builder.Add("Environment.Contains", TypeCompiler.CompileGlobal("(String) -> Action Boolean"), EnvironmentContains);
+			_Builder.Add("Database.Set", TypeCompiler.CompileGlobal("(String, Type) -> Action Void"), DatabaseSet);
+			_Builder.Add("Database.Contains", TypeCompiler.CompileGlobal("(String) -> Action Boolean"), DatabaseContains);
+			_Builder.Add("Database.Remove", TypeCompiler.CompileGlobal("(String) -> Action Boolean"), DatabaseRemove);
+			_Builder.Add("Assignments.Remove", TypeCompiler.CompileGlobal("(String) -> Action Boolean"), AssignmentsRemove);
+			_Builder.Add("Assignments.Contains", TypeCompiler.CompileGlobal("(String) -> Action Boolean"), AssignmentsContains);
 		}
 
 		/// <summary>

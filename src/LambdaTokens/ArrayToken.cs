@@ -36,7 +36,7 @@ namespace LambdaGUI.LambdaTokens
             this.ValueToken = LambdaToken.Create(envPage, this.Assignment.Value);
             
             // The name token is not added as a child, so it is not displayed.
-            var children = Countable.Units<Token>(this.ValueToken);
+            var children = Countable.Units<Dummy.Token>(this.ValueToken);
 
             this.SetChildren(children);
         }

@@ -30,7 +30,7 @@ namespace LambdaGUI.LambdaTokens
         public ICountable<ParameterToken> ItemTokens { get { return ParameterTokens; } }
 
         public DoBlockItemParametersToken(EnvironmentManager.Page<ICodedTopElement> envPage, ICountable<ParameterElement> parameters, IManyDoBlockItem doBlockItem)
-            : base(envPage)
+            : base(envPage, doBlockItem)
         {
             OpenBracketToken = new KeywordToken(envPage, "(", LambdaColor.Code);
             // Parameter tokens are built eagerly so that child lookups by identity and IndexOf

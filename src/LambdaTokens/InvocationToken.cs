@@ -3,7 +3,6 @@ using LambdaGUI.Dummy;
 using TreeLanguage.Core;
 using static TreeLanguage.Core.EnvironmentManager;
 using TreeLanguage.Core.TypeChecking;
-using TreeLanguage.Parsing;
 using Utilities;
 using static TreeLanguage.Core.TypeChecking.TermGenerator;
 

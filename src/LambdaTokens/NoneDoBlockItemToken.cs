@@ -4,6 +4,7 @@ using TreeLanguage.Core;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Parsing;
 using Utilities;
+using LambdaGUI.Dummy;
 
 namespace LambdaGUI.LambdaTokens
 {

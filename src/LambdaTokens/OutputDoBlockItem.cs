@@ -1,6 +1,5 @@
 using TreeLanguage.Core;
 using TreeLanguage.Core.TypeChecking;
-using TreeLanguage.Parsing;
 using Utilities;
 using LambdaGUI.Dummy;
 

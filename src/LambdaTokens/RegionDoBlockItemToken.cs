@@ -44,7 +44,7 @@ namespace LambdaGUI.LambdaTokens
             {
                 // The contents are a part of 'text', even though they are actually a separate token.
                 SetContent(new Dummy.Token.ContentUnion(
-                    new ColoredString(RegionData.Name + GetOutputText(region), LambdaColor.Comment),
+                    new ColoredString(RegionData.Name + GetOutputText(region), (byte)LambdaColor.Comment),
                     CreateChildTokens().ToCountable(),
                     Dummy.Token.ContentMode.Text));
 
@@ -104,7 +104,7 @@ namespace LambdaGUI.LambdaTokens
             yield return new Dummy.Token(new Dummy.Token.ContentUnion(
                 ColoredString.Empty,
                 Countable.Units<Dummy.Token>(
-                    new Dummy.Token(new ColoredString("$regionstart " + Region.Start.Data, LambdaColor.Comment)),
+                    new Dummy.Token(new ColoredString("$regionstart " + Region.Start.Data, (byte)LambdaColor.Comment)),
                     new Dummy.LineBreakToken(item: new Dummy.Token())),
                 Dummy.Token.ContentMode.Text));
 
@@ -130,7 +130,7 @@ namespace LambdaGUI.LambdaTokens
             yield return new Dummy.Token(new Dummy.Token.ContentUnion(
                 ColoredString.Empty,
                 Countable.Unit(new LambdaGUI.Dummy.LineBreakToken(item:
-                    new Dummy.Token(new ColoredString("$regionend", LambdaColor.Comment)))),
+                    new Dummy.Token(new ColoredString("$regionend", (byte)LambdaColor.Comment)))),
                 Dummy.Token.ContentMode.Text));
         }
     }
