@@ -183,7 +183,7 @@ namespace TreeLanguage.Parsing
         // ------------------------------------------------------------------------------------------
         // Nodes of the indented language
 
-        /// <summary><c>true</c>/<c>false</c>, <c>type T</c>, a global <c>@Ns.Name</c> or a local word.</summary>
+        /// <summary><c>true</c>/<c>false</c>, <c>type T</c>, <c>list</c> (the empty list), a global <c>@Ns.Name</c> or a local word.</summary>
         public static ILambdaTerm CompileVariableOrBoolean(ICodedElementGenerator g, ParseNode node)
         {
             var text = node.FullText();
@@ -191,6 +191,7 @@ namespace TreeLanguage.Parsing
             {
                 case "true": return g.Term.CreateBoolean(true);
                 case "false": return g.Term.CreateBoolean(false);
+                case "list": return g.Term.CreateArray(Countable.Empty<ILambdaTerm>());
                 case "type" when node.Parent is ParseNodeEx line && line.HasChild(TokenType.TypeText):
                     return CompileType(g, line);
             }

@@ -1,0 +1,123 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using LambdaGUI.Forms;
+using TreeLanguage.Core.TypeChecking;
+using TreeLanguage.Utils;
+using Xunit;
+
+namespace LambdaGUI.Tests
+{
+    public class ConsoleTests
+    {
+        [Fact]
+        public void StartRefusesAFileThatDoesNotTypeCheck()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "Demo.Bad\n    @Demo.Missing\n");
+            Assert.Equal(1, Program.Main(new[] { file }));
+            Assert.Throws<TypeCheckingException>(() => Program.LoadProject("Demo.Bad\n    +\n        1\n        \"a\"\n"));
+        }
+
+        [Fact]
+        public void EvaluatesTermsAndReportsErrors() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+            {
+                Assert.Contains("49", await session.EnterAndWait("@Demo.Square 7", "49"));
+                Assert.Contains("\"large\"", await session.EnterAndWait("@Demo.Describe 12", "large"));
+                await session.EnterAndWait("@Demo.Square \"a\"", "Internal Error: ");
+                await session.EnterAndWait("@Demo.Square (", "Internal Error: ");
+
+                session.Enter("/ 1 [x]");
+                await Ui.Until(() => Ui.OpenForm<QuickDockForm>()?.Control is StackErrorView, "the error view");
+                var view = (StackErrorView)Ui.OpenForm<QuickDockForm>().Control;
+                Assert.NotNull(view.Error.Message);
+            }
+        });
+
+        [Fact]
+        public void TypeSearchListsGlobalsContainingTheType() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+            {
+                var output = await session.EnterAndWait(" ^Number -> Number", "Demo.Square :: Number -> Number");
+                Assert.DoesNotContain("Demo.Greet", output);
+                Assert.DoesNotContain("Internal Error", output);
+            }
+        });
+
+        [Fact]
+        public void RefusesAssignments() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+                await session.EnterAndWait("Demo.X = 1", "Internal Error: Assignments are not currently supported.");
+        });
+
+        [Fact]
+        public void RunControlsPauseStepAndStopALongRun() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+            {
+                var runner = session.Form.Console.Runner;
+                var run = session.Button("runButton");
+                var stop = session.Button("stopButton");
+                session.Enter("@Demo.Count 100000", shift: true);
+                await Ui.Until(() => runner.AvailableControls.AsState() == TaskState.Paused, "a paused start");
+                Assert.True(stop.Enabled);
+                Assert.False(session.Button("clearButton").Enabled);
+
+                var pauses = 0;
+                runner.StackChangedAsync += (s, e) => pauses++;
+                runner.Resume(true);
+                await Ui.Until(() => pauses == 1 && runner.AvailableControls.AsState() == TaskState.Paused, "a step");
+                run.PerformClick();
+                await Ui.Until(() => runner.AvailableControls.AsState() == TaskState.Active, "the resumed run");
+                run.PerformClick();
+                await Ui.Until(() => runner.AvailableControls.AsState() == TaskState.Paused, "the pause");
+                stop.PerformClick();
+                await Ui.Until(() => runner.AvailableControls.AsState() == TaskState.Inactive && run.Enabled, "the stop");
+                Assert.DoesNotContain("Internal Error", session.Output);
+
+                session.Button("clearButton").PerformClick();
+                Assert.DoesNotContain("Demo.Count", session.Output);
+            }
+        });
+
+        [Fact]
+        public void ProgramsWriteToAndReadFromTheConsole() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+            {
+                session.Enter("@Demo.Greet");
+                await Ui.Until(() => session.Output.EndsWith("What is your name? "), "the question");
+                Assert.False(session.Box.ReadOnly && session.Console.ReadOnly);
+                await session.EnterAndWait("Ann", "Ann");
+                await Ui.Until(() => session.Form.Console.Runner.AvailableControls.AsState() == TaskState.Inactive, "the end of the run");
+                Assert.DoesNotContain("Internal Error", session.Output);
+            }
+        });
+
+        [Fact]
+        public void ConsoleBuiltInsChangeTheProject() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+            {
+                await session.EnterAndWait("@Database.Set \"Demo.Limit\" (type Number)", "");
+                await session.EnterAndWait("@Database.Contains \"Demo.Limit\"", "true");
+                await session.EnterAndWait("@Environment.Contains \"Demo.Limit\"", "true");
+                await session.EnterAndWait("@Demo.Limit", "0");
+                await session.EnterAndWait("@Database.Remove \"Demo.Limit\"", "true");
+                await session.EnterAndWait("@Database.Contains \"Demo.Limit\"", "false");
+
+                await session.EnterAndWait("@Assignments.Contains \"Demo.Greet\"", "true");
+                await session.EnterAndWait("@Assignments.Remove \"Demo.Greet\"", "true");
+                await session.EnterAndWait("@Assignments.Contains \"Demo.Greet\"", "false");
+                await session.EnterAndWait("@Environment.Contains \"Demo.Greet\"", "false");
+
+                session.Enter("@Database.Set \"1 x\" (type Number)");
+                await Ui.Until(() => (Ui.OpenForm<QuickDockForm>()?.Control as StackErrorView)?.Error.Message == "Invalid global variable name.", "the refusal");
+            }
+        });
+    }
+}
