@@ -257,7 +257,9 @@ namespace LambdaGUI.Dummy
         public IMaybe<Token> NextBlank => AllTokens().SkipWhile(token => token != this).Skip(1).Where(token => token.IsBlank).WhenFirst();
 
         /// <summary>
-        /// The next token in pre-order outside this token's subtree.
+        /// The next element in pre-order outside this token's subtree (the one inserted after it):
+        /// plain leaves between elements that are not blanks, such as separators and brackets, are
+        /// passed over.
         /// </summary>
         public IMaybe<Token> NextNonDescendant
         {
@@ -266,8 +268,9 @@ namespace LambdaGUI.Dummy
                 for (var token = this; token._Parent != null; token = token._Parent)
                 {
                     var siblings = token._Parent._Children;
-                    if (token._ChildIndex + 1 < siblings.Count)
-                        return Maybe.Just(siblings[token._ChildIndex + 1]);
+                    for (var i = token._ChildIndex + 1; i < siblings.Count; i++)
+                        if (siblings[i]._Children.Count > 0 || siblings[i].IsBlank)
+                            return Maybe.Just(siblings[i]);
                 }
                 return Maybe.Nothing<Token>();
             }
@@ -339,7 +342,7 @@ namespace LambdaGUI.Dummy
                     break;
                 }
             }
-            return Options != TokenOptions.None ? Maybe.Just(this) : Maybe.Nothing<Token>();
+            return (Options & ~TokenOptions.None) != 0 ? Maybe.Just(this) : Maybe.Nothing<Token>();
         }
 
         #endregion

@@ -42,21 +42,26 @@ namespace LambdaGUI.Dummy
         }
     }
 
+    /// <summary>
+    /// What the editor may do with a token. None is a flag of its own: a language token that offers
+    /// no operation to the user is still one that its own code may replace (a do-block line replaces
+    /// itself when its term is edited, LambdaToken.Replace refuses only a value of 0).
+    /// </summary>
     [System.Flags]
     public enum TokenOptions
     {
-        None = 0,
-        Edit = 1,
-        Replace = 2,
-        Remove = 4,
-        RemoveHoriz = 8,
-        InsertBefore = 16,
-        InsertAfter = 32,
-        InsertHorizBefore = 64,
-        InsertHorizAfter = 128,
+        None = 1,
+        Edit = 2,
+        Replace = 4,
+        Remove = 8,
+        RemoveHoriz = 16,
+        InsertBefore = 32,
+        InsertAfter = 64,
+        InsertHorizBefore = 128,
+        InsertHorizAfter = 256,
         InsertHoriz = InsertHorizBefore | InsertHorizAfter,
-        MoveBackward = 256,
-        MoveForward = 512
+        MoveBackward = 512,
+        MoveForward = 1024
     }
 
     public class ToolTipInfo
