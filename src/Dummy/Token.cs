@@ -20,7 +20,7 @@ namespace LambdaGUI.Dummy
         /// Spaces per indentation level. Two keeps a line below "·  x" a sibling of x in the indented
         /// parser (deeper than the bullet but not deeper than x).
         /// </summary>
-        public const int TabWidth = 2;
+        internal const int TabWidth = 2;
 
         private ColoredString _Text = ColoredString.Empty;
         private ICountable<Token> _Children = Countable.Empty<Token>();
@@ -400,11 +400,6 @@ namespace LambdaGUI.Dummy
         }
 
         #endregion
-
-        public override string ToString()
-        {
-            return $"{GetType().Name}: {HiddenText}";
-        }
 
         #region Nested types
 

@@ -49,7 +49,7 @@ namespace TreeLanguage.Parsing
                     if (head.Token.Type == TokenType.Keywords && head.Token.Text == "type")
                         ReadTypeText(s, line, false);
                     else
-                        ReadParameterList(s, line);
+                        ReadParameterList(s, line, head.Token.Text);
                 }
             }
             s.Tree.Add(s.Close(line, start));
@@ -219,20 +219,30 @@ namespace TreeLanguage.Parsing
             return s.Node(type, start);
         }
 
-        /// <summary>SQUARE := '[' (ParameterElement | '{' ParameterElement* '}') ']'; left unread when malformed.</summary>
-        private static void ReadParameterList(Scanner s, ParseNode line)
+        /// <summary>
+        /// SQUARE := '[' (ParameterElement | '{' ParameterElement* '}') ']'; left unread when malformed. The forms the
+        /// editor displays are read the same way: "(x y)" after function, reader and as, and a bare name after as.
+        /// </summary>
+        private static void ReadParameterList(Scanner s, ParseNode line, string head)
         {
             var save = s.Pos;
             s.SkipSpace();
             var start = s.Pos;
-            if (s.AtEnd || s.Char != '[') { s.Pos = save; return; }
-            s.Pos++;
+            var displayed = head == "function" || head == "reader" || head == "as";
+            if (s.AtEnd || !(s.Char == '[' || (displayed && s.Char == '(') || (head == "as" && IsWordStart(s.Char))))
+            {
+                s.Pos = save;
+                return;
+            }
+            var close = s.Char == '[' ? ']' : s.Char == '(' ? ')' : '\0';
+            if (close != '\0') s.Pos++;
             var square = new ParseNodeEx(new Token(start, start) { Type = TokenType.SquareBrackets });
             s.SkipSpace();
             var ok = true;
-            if (!s.AtEnd && s.Char == '{')
+            if (!s.AtEnd && (close == ')' || (close == ']' && s.Char == '{')))
             {
-                var curlyStart = s.Pos++;
+                var curlyStart = s.Pos;
+                if (close == ']') s.Pos++;
                 var curly = new ParseNodeEx(new Token(curlyStart, curlyStart) { Type = TokenType.CurlyBrackets });
                 while (true)
                 {
@@ -241,8 +251,8 @@ namespace TreeLanguage.Parsing
                     if (parameter == null) break;
                     curly.Add(parameter);
                 }
-                if (!s.AtEnd && s.Char == '}') s.Pos++;
-                else ok = false;
+                if (close == ']' && !s.AtEnd && s.Char == '}') s.Pos++;
+                else if (close == ']') ok = false;
                 square.Add(s.Close(curly, curlyStart));
             }
             else
@@ -252,9 +262,9 @@ namespace TreeLanguage.Parsing
                 else ok = false;
             }
             s.SkipSpace();
-            if (ok && !s.AtEnd && s.Char == ']')
+            if (ok && (close == '\0' || (!s.AtEnd && s.Char == close)))
             {
-                s.Pos++;
+                if (close != '\0') s.Pos++;
                 line.Add(s.Close(square, start));
             }
             else s.Pos = save;
