@@ -251,6 +251,7 @@ namespace LambdaGUI.Edition
         {
             GlobalHook.MouseMove -= GlobalHook_MouseMove;
             Disposables.Dispose();
+            CompletionForm.Dispose();
             Root = null;
         }
 

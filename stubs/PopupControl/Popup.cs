@@ -28,7 +28,6 @@ namespace PopupControl
         {
             Content = content ?? throw new ArgumentNullException(nameof(content));
             AutoSize = false;
-            DoubleBuffered = true;
             Padding = Padding.Empty;
             Margin = Padding.Empty;
             host = new ToolStripControlHost(content)

@@ -3,8 +3,11 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using LambdaGUI.Dummy;
+using LambdaGUI.Edition;
 using LambdaGUI.Forms;
 using LambdaGUI.LambdaTokens;
+using Utilities;
 using Xunit;
 
 namespace LambdaGUI.Tests
@@ -17,6 +20,58 @@ namespace LambdaGUI.Tests
 
         private static T Editor<T>() where T : Control
             => Application.OpenForms.OfType<QuickDockForm>().Select(f => f.Control).OfType<T>().LastOrDefault();
+
+        private static async Task<TokenEditor> OpenDefinition(Session session, string name)
+        {
+            await session.EnterAndWait($"@Environment.Edit \"{name}\"", "");
+            await Ui.Until(() => (Editor<TopElementEditor>()?.DataSource as TreeLanguage.Core.INamedTopElement)?.Name == name, "the editor of " + name);
+            return Ui.Find<TokenEditor>(Editor<TopElementEditor>());
+        }
+
+        private static Token Find(TokenEditor editor, string hiddenText)
+            => Tokens(editor.Root.Token).First(t => t.HiddenText == hiddenText && t is LambdaToken);
+
+        private static System.Collections.Generic.IEnumerable<Token> Tokens(Token token)
+            => new[] { token }.Concat(token.Switch(text => Enumerable.Empty<Token>(), children => children.SelectMany(Tokens)));
+
+        private static void Retype(TokenEditor editor, Token token, string text)
+        {
+            editor.EditToken(token, HorizontalDirection.Right);
+            editor.Type(text);
+            editor.FireKeyDown(Keys.Tab, false);
+        }
+
+        [Fact]
+        public void DefinitionEditorChangesWhatTheConsoleRuns() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+            {
+                var describe = await OpenDefinition(session, "Demo.Describe");
+                var limit = Find(describe, "10");
+                var info = limit.GetToolTipInfo().Value;
+                Assert.Contains("Number", info.Title + info.Text + info.Header);
+                var candidates = ((ICodeCompletionSource)Editor<TopElementEditor>()).GetCodeCompletionItems(limit).Keys.Select(c => c.Text).ToList();
+                Assert.Contains("n", candidates);
+                Assert.DoesNotContain(candidates, c => c.StartsWith("\""));
+
+                Retype(describe, limit, "5");
+                await session.EnterAndWait("@Demo.Describe 7", "\"large\"");
+                describe.Undo();
+                await session.EnterAndWait("@Demo.Describe 7", "\"small\"");
+                Assert.Equal(1, Ui.ClosingMessageBoxes(() => Retype(describe, Find(describe, "10"), "\"ten\"")));
+                Assert.Equal("10", Find(describe, "10").HiddenText);
+
+                var numbers = await OpenDefinition(session, "Demo.Numbers");
+                Retype(numbers, numbers.InsertAfter(Find(numbers, "2"), false), "7");
+                await session.EnterAndWait("@Demo.Numbers", "9");
+                numbers.RemoveToken(Find(numbers, "1"));
+                numbers.ModifyToken(() => Tokens(numbers.Root.Token).OfType<ArgumentToken>().First(a => a.HiddenText.EndsWith(" 7")).Move(MoveDirection.Backward));
+                numbers.Copy(Find(numbers, "2"));
+                numbers.Paste(Find(numbers, "7"));
+                var output = await session.EnterAndWait("@Demo.Numbers", "]");
+                Assert.Equal("[2,2,9]", new string(output.Where(c => !char.IsWhiteSpace(c)).ToArray()));
+            }
+        });
 
         [Fact]
         public void DatabaseEntryEditorSavesValidJson() => Ui.Run(async () =>
@@ -35,22 +90,8 @@ namespace LambdaGUI.Tests
                 save.PerformClick();
                 await session.EnterAndWait("+ @Demo.Limit 1", "43");
 
-                var reported = false;
-                var closer = new Timer { Interval = 100 };
-                closer.Tick += (s, e) =>
-                {
-                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
-                    if (box != null)
-                    {
-                        reported = true;
-                        box.Close();
-                    }
-                };
-                closer.Start();
                 text.Text = "\"many\"";
-                save.PerformClick();
-                closer.Stop();
-                Assert.True(reported);
+                Assert.Equal(1, Ui.ClosingMessageBoxes(save.PerformClick));
                 await session.EnterAndWait("@Demo.Limit", "42");
             }
         });

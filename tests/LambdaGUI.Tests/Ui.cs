@@ -69,6 +69,33 @@ namespace LambdaGUI.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the action, closing each message box it shows; returns how many it showed.
+        /// </summary>
+        public static int ClosingMessageBoxes(Action action)
+        {
+            var shown = 0;
+            var closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += (s, e) =>
+            {
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                {
+                    shown++;
+                    box.Close();
+                }
+            };
+            closer.Start();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                closer.Dispose();
+            }
+            return shown;
+        }
+
         public static T Find<T>(Control parent, string name = null) where T : Control
             => AllControls(parent).OfType<T>().First(c => name == null || c.Name == name);
 

@@ -207,8 +207,11 @@ namespace TreeLanguage.Core.TypeChecking
                         }
                     case IStructTerm structTerm:
                         {
+                            // A new member gets a name no other member has, so the struct still type-checks.
+                            var names = structTerm.Members.Select(m => m.Parameter.Name.Else("")).ToList();
+                            var fresh = Enumerable.Range(1, names.Count + 1).Select(i => "member" + i).First(n => !names.Contains(n));
                             var members = EditList(structTerm.Members, edit)
-                                .Select(m => (IStructMember)m ?? g.CreateStructMember(g.CreateParameter(), (IDoBlockTerm)g.CreateBlankDoBlockTerm()))
+                                .Select(m => (IStructMember)m ?? g.CreateStructMember(g.CreateParameter(fresh), (IDoBlockTerm)g.CreateBlankDoBlockTerm()))
                                 .ToCountable();
                             return new StructTerm(structTerm.Source, members);
                         }
