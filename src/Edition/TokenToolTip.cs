@@ -56,7 +56,7 @@ namespace LambdaGUI.Edition
             set { DisabledProperty.Value = value; }
         }
 
-        private string Header;
+        private string Header, Text;
 
         public TokenToolTip()
         {
@@ -118,7 +118,7 @@ namespace LambdaGUI.Edition
         private (Point, string, Rectangle, Point, string, Point, string, Size) GetTooltipData(Control associatedControl)
         {
             string title = toolTip.ToolTipTitle;
-            string text = toolTip.GetToolTip(associatedControl);
+            string text = Text;
 
             var headerSize = !String.IsNullOrEmpty(Header) ? TextRenderer.MeasureText(Header, BoldFont) : new Size();
             var titleSize = !String.IsNullOrEmpty(title) ? TextRenderer.MeasureText(title, BoldFont) : new Size();
@@ -240,9 +240,10 @@ namespace LambdaGUI.Edition
                      {
                          token.GetToolTipInfo().Do(toolTipText =>
                          {
-                             // Header and title are stored before Show because Popup and Draw read
+                             // Header, text and title are stored before Show because Popup and Draw read
                              // them while the tooltip opens.
                              Header = toolTipText.Header;
+                             Text = toolTipText.Text;
                              toolTip.ToolTipTitle = toolTipText.Title;
 
                              var screenPosition = editor.PointToScreen(editor.GetTokenBottomLeft(token.Range));
