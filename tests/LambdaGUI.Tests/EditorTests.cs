@@ -74,6 +74,32 @@ namespace LambdaGUI.Tests
         });
 
         [Fact]
+        public void StructuralEditsKeepDefinitionsAndTheirUsesConsistent() => Ui.Run(async () =>
+        {
+            using (var session = new Session())
+            {
+                var square = await OpenDefinition(session, "Demo.Square");
+                Retype(square, Tokens(square.Root.Token).OfType<ParameterToken>().Single(), "y");
+                Assert.DoesNotContain(Tokens(square.Root.Token), t => t.HiddenText == "x");
+                await session.EnterAndWait("@Demo.Square 4", "16");
+
+                var parameter = square.InsertAfter(Tokens(square.Root.Token).OfType<ParameterToken>().Single(), true);
+                Retype(square, parameter, "z");
+                Assert.Equal(2, Tokens(square.Root.Token).OfType<ParameterToken>().Count());
+                await session.EnterAndWait("@Demo.Square 4 \"unused\"", "16");
+                Assert.Contains("Internal Error", await session.EnterAndWait("@Demo.Square 4", "\n"));
+
+                var point = await OpenDefinition(session, "Demo.Point");
+                var label = Tokens(point.Root.Token).OfType<ParameterToken>().Last();
+                Assert.False(label.Options.HasFlag(TokenOptions.MoveForward));
+                Assert.True(label.Options.HasFlag(TokenOptions.MoveBackward));
+                point.InsertBefore(label, false);
+                Assert.Equal(new[] { "x", "member1", "label" }, Tokens(point.Root.Token).OfType<ParameterToken>().Select(t => t.HiddenText));
+                await session.EnterAndWait("^{x: Number, member1: a, label: String}", "Demo.Point ::");
+            }
+        });
+
+        [Fact]
         public void DatabaseEntryEditorSavesValidJson() => Ui.Run(async () =>
         {
             using (var session = new Session())
