@@ -23,6 +23,7 @@ namespace PopupControl
         private bool resizeWidth;
         private bool resizeHeight;
         private bool resizing;
+        private Control returnFocus;
 
         public Popup(Control content)
         {
@@ -63,8 +64,25 @@ namespace PopupControl
 
         protected override void OnOpened(EventArgs e)
         {
+            returnFocus = FocusedControl(Form.ActiveForm);
             base.OnOpened(e);
             Content.Focus();
+        }
+
+        /// <summary>Gives the focus back to the control that had it when the popup opened.</summary>
+        protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
+        {
+            base.OnClosed(e);
+            if (returnFocus != null && !returnFocus.IsDisposed)
+                returnFocus.Focus();
+            returnFocus = null;
+        }
+
+        private static Control FocusedControl(Control control)
+        {
+            while (control is ContainerControl container && container.ActiveControl != null)
+                control = container.ActiveControl;
+            return control;
         }
 
         protected override bool ProcessDialogKey(Keys keyData)
