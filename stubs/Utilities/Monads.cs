@@ -1,6 +1,5 @@
 // Replacement for the unavailable Utilities library: the unit type and the maybe/union/error monad interfaces.
 using System;
-using System.Collections.Generic;
 
 namespace Utilities
 {
@@ -11,11 +10,6 @@ namespace Utilities
 
         private Void()
         {
-        }
-
-        public override string ToString()
-        {
-            return "()";
         }
     }
 

@@ -34,6 +34,9 @@ namespace LambdaGUI.Tests
         private static System.Collections.Generic.IEnumerable<Token> Tokens(Token token)
             => new[] { token }.Concat(token.Switch(text => Enumerable.Empty<Token>(), children => children.SelectMany(Tokens)));
 
+        private static async Task<string> Json(Session session, string line)
+            => new string((await session.EnterAndWait(line, "]")).Where(c => !char.IsWhiteSpace(c)).ToArray());
+
         private static void Retype(TokenEditor editor, Token token, string text)
         {
             editor.EditToken(token, HorizontalDirection.Right);
@@ -65,11 +68,13 @@ namespace LambdaGUI.Tests
                 Retype(numbers, numbers.InsertAfter(Find(numbers, "2"), false), "7");
                 await session.EnterAndWait("@Demo.Numbers", "9");
                 numbers.RemoveToken(Find(numbers, "1"));
-                numbers.ModifyToken(() => Tokens(numbers.Root.Token).OfType<ArgumentToken>().First(a => a.HiddenText.EndsWith(" 7")).Move(MoveDirection.Backward));
+                numbers.EditToken(Tokens(numbers.Root.Token).OfType<ArgumentToken>().First(a => a.HiddenText.EndsWith(" 7")), HorizontalDirection.Right);
+                numbers.FireKeyDown(Keys.Alt | Keys.Up, false);
+                numbers.CancelEditing();
+                Assert.Equal("[7,2,9]", await Json(session, "@Demo.Numbers"));
                 numbers.Copy(Find(numbers, "2"));
-                numbers.Paste(Find(numbers, "7"));
-                var output = await session.EnterAndWait("@Demo.Numbers", "]");
-                Assert.Equal("[2,2,9]", new string(output.Where(c => !char.IsWhiteSpace(c)).ToArray()));
+                numbers.Paste(Find(numbers, "3"));
+                Assert.Equal("[7,2,4]", await Json(session, "@Demo.Numbers"));
             }
         });
 

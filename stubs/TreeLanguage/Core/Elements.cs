@@ -1,6 +1,4 @@
 // Replacement for the unavailable TreeLanguage library: the coded elements, terms, do-block items and generator interfaces.
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using TreeLanguage.Core.TypeChecking;
 using Utilities;
@@ -85,8 +83,6 @@ namespace TreeLanguage.Core
         {
             FullName = fullName;
         }
-
-        public override string ToString() => FullName;
     }
 
     public interface IVariableTerm : ILambdaTerm
@@ -223,8 +219,6 @@ namespace TreeLanguage.Core
     /// <summary>Creates fresh immutable elements stamped with its Source.</summary>
     public interface ILambdaTermGenerator
     {
-        ITermSource Source { get; }
-
         IPlaceholderTerm CreatePlaceholder();
         ILiteralTerm<string> CreateString(string value);
         ILiteralTerm<double> CreateNumber(double value);

@@ -169,8 +169,6 @@ namespace TreeLanguage.Core
             if (collapsed) text = text.Substring(0, text.Length - CollapsedMark.Length).TrimEnd();
             return new RegionData(text, collapsed);
         }
-
-        public override string ToString() => Collapsed ? Name + CollapsedMark : Name;
     }
 
     /// <summary>The items between a region start and its end, within a do block's chain.</summary>

@@ -255,8 +255,6 @@ namespace TreeLanguage.Core
         public bool Cached { get; }
         public IMaybe<IGlobalType> GivenType { get; }
         public ILambdaTerm Value { get; }
-
-        public override string ToString() => Name;
     }
 
     /// <summary>Spellings of global names: code <c>@Demo.Square</c> / <c>@.If</c>, key <c>Demo.Square</c> / <c>If</c>.</summary>
@@ -267,11 +265,6 @@ namespace TreeLanguage.Core
             if (name.StartsWith("@")) name = name.Substring(1);
             if (name.StartsWith(".")) name = name.Substring(1);
             return name;
-        }
-
-        public static string ToSpelling(string key)
-        {
-            return key.Contains('.') ? "@" + key : "@." + key;
         }
     }
 

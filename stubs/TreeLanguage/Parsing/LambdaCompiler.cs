@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using TreeLanguage.Core;
-using TreeLanguage.Core.TypeChecking;
 using Utilities;
 
 namespace TreeLanguage.Parsing

@@ -47,8 +47,6 @@ namespace TreeLanguage.Parsing
         public int Length => EndPos - StartPos;
         public string Text { get; set; }
         public TokenType Type { get; set; }
-
-        public override string ToString() => $"{Type} '{Text}'";
     }
 
     public class ParseNode
@@ -71,8 +69,6 @@ namespace TreeLanguage.Parsing
             child.Parent = this;
             nodes.Add(child);
         }
-
-        public override string ToString() => Token.ToString();
     }
 
     public class ParseNodeEx : ParseNode
@@ -91,14 +87,12 @@ namespace TreeLanguage.Parsing
 
     public sealed class ParseError
     {
-        public ParseError(string message, int position)
+        public ParseError(string message)
         {
             Message = message;
-            Position = position;
         }
 
         public string Message { get; }
-        public int Position { get; }
     }
 
     /// <summary>The root of a parse: its Nodes are the top-level nodes.</summary>

@@ -1,5 +1,4 @@
 // Replacement for the unavailable TreeLanguage library: the one-line grammars (indented-language node term and console term).
-using System;
 using System.Globalization;
 using System.Linq;
 
@@ -23,7 +22,7 @@ namespace TreeLanguage.Parsing
             var start = s.Pos;
             if (s.AtEnd)
             {
-                s.Tree.ErrorList.Add(new ParseError("Expected a term.", s.Pos));
+                s.Tree.ErrorList.Add(new ParseError("Expected a term."));
             }
             else if (s.TryWord("$regionstart"))
             {
@@ -62,9 +61,9 @@ namespace TreeLanguage.Parsing
             var term = ReadTerm(s, s.Tree);
             s.SkipSpace();
             if (term == null)
-                s.Tree.ErrorList.Add(new ParseError("Expected a term.", s.Pos));
+                s.Tree.ErrorList.Add(new ParseError("Expected a term."));
             else if (!s.AtEnd)
-                s.Tree.ErrorList.Add(new ParseError($"Invalid token '{s.Text.Substring(s.Pos).Trim()}'.", s.Pos));
+                s.Tree.ErrorList.Add(new ParseError($"Invalid token '{s.Text.Substring(s.Pos).Trim()}'."));
             return s.Tree;
         }
 
@@ -118,10 +117,10 @@ namespace TreeLanguage.Parsing
                 s.Pos++;
                 var parens = new ParseNodeEx(new Token(start, start) { Type = TokenType.Parentheses });
                 if (ReadTerm(s, parens) == null)
-                    s.Tree.ErrorList.Add(new ParseError("Expected a term.", s.Pos));
+                    s.Tree.ErrorList.Add(new ParseError("Expected a term."));
                 s.SkipSpace();
                 if (!s.AtEnd && s.Char == ')') s.Pos++;
-                else s.Tree.ErrorList.Add(new ParseError("Expected ')'.", s.Pos));
+                else s.Tree.ErrorList.Add(new ParseError("Expected ')'."));
                 return s.Close(parens, start);
             }
             if (s.Char == '[') return ReadBracketed(s, TokenType.PlaceholderName);
@@ -135,7 +134,7 @@ namespace TreeLanguage.Parsing
             var atom = ReadAtom(s);
             if (atom == null)
             {
-                s.Tree.ErrorList.Add(new ParseError($"Unexpected character '{s.Char}'.", s.Pos));
+                s.Tree.ErrorList.Add(new ParseError($"Unexpected character '{s.Char}'."));
                 return null;
             }
             switch (atom.Token.Type)
@@ -172,7 +171,7 @@ namespace TreeLanguage.Parsing
                 s.Pos++;
                 while (!s.AtEnd && s.Char != '"')
                     s.Pos += s.Char == '\\' && s.Pos + 1 < s.Text.Length ? 2 : 1;
-                if (s.AtEnd) s.Tree.ErrorList.Add(new ParseError("Unterminated string.", start));
+                if (s.AtEnd) s.Tree.ErrorList.Add(new ParseError("Unterminated string."));
                 else s.Pos++;
                 return s.Node(TokenType.String, start);
             }
@@ -212,7 +211,7 @@ namespace TreeLanguage.Parsing
             var end = s.Text.IndexOf(']', start);
             if (end < 0)
             {
-                s.Tree.ErrorList.Add(new ParseError("Expected ']'.", start));
+                s.Tree.ErrorList.Add(new ParseError("Expected ']'."));
                 s.Pos = s.Text.Length;
             }
             else s.Pos = end + 1;
@@ -302,7 +301,7 @@ namespace TreeLanguage.Parsing
             }
             while (s.Pos > start && char.IsWhiteSpace(s.Text[s.Pos - 1])) s.Pos--;
             if (s.Pos > start) parent.Add(s.Node(TokenType.TypeText, start));
-            else s.Tree.ErrorList.Add(new ParseError("Expected a type after 'type'.", start));
+            else s.Tree.ErrorList.Add(new ParseError("Expected a type after 'type'."));
         }
 
         private static bool IsWordStart(char c) => char.IsLetter(c) || c == '_';

@@ -55,8 +55,6 @@ namespace TreeLanguage.Core.Cache
         }
 
         public abstract UniversalDataReader CreateReader();
-
-        public override string ToString() => Name;
     }
 
     public class DatabaseElement<T> : DatabaseElement

@@ -14,7 +14,6 @@ namespace TreeLanguage.Utils
     [Flags]
     public enum TaskControls
     {
-        None = 0,
         AllowRestore = 1,
         AllowDebug = 2,
         AllowPause = 4,

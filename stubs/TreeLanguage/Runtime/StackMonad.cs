@@ -53,8 +53,6 @@ namespace TreeLanguage.Core.Runtime
         }
 
         public int SourcePrecedence() => Source?.Precedence ?? 0;
-
-        public override string ToString() => Source?.ToString() ?? "";
     }
 
     /// <summary>A failure of a run: the exception and the stack (innermost first) where it happened.</summary>
@@ -92,8 +90,6 @@ namespace TreeLanguage.Core.Runtime
     public enum LogType
     {
         Info,
-        Warning,
-        Error,
     }
 
     /// <summary>The console a program writes to and reads from; called from the worker thread.</summary>
@@ -101,7 +97,6 @@ namespace TreeLanguage.Core.Runtime
     {
         void Write(string text);
         void Log(LogType logType, string status, string text);
-        void Clear();
         IStackAction<ILiteralValue<string>> Read();
     }
 
@@ -113,12 +108,6 @@ namespace TreeLanguage.Core.Runtime
 
     public class TaskContext
     {
-        public IContext Context { get; }
-
-        public TaskContext(IContext context)
-        {
-            Context = context;
-        }
     }
 
     /// <summary>The outcome of <see cref="StackMonad.Run{T}"/>: Value gives the result or throws the failure.</summary>
@@ -181,11 +170,8 @@ namespace TreeLanguage.Core.Runtime
     /// <summary>An action whose result is computed by Run on the worker thread.</summary>
     public abstract class ValueActionBase<T> : IStackAction<T>, IMachineAction
     {
-        public string Name { get; }
-
         protected ValueActionBase(string name)
         {
-            Name = name;
         }
 
         public abstract T Run(CancellationToken abortToken);
@@ -194,8 +180,6 @@ namespace TreeLanguage.Core.Runtime
         {
             machine.Return(Run(machine.Token));
         }
-
-        public override string ToString() => Name;
     }
 
     public static class StackMonad
@@ -463,7 +447,7 @@ namespace TreeLanguage.Core.Runtime
         {
             Context = context;
             Token = token;
-            TaskContext = new TaskContext(context);
+            TaskContext = new TaskContext();
             this.hook = hook;
         }
 

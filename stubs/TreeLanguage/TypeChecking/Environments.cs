@@ -135,7 +135,7 @@ namespace TreeLanguage.Core.TypeChecking
     }
 
     /// <summary>The globals of an environment by key (<c>Demo.Square</c>, <c>If</c>), sorted.</summary>
-    public sealed class GlobalItemMap : IReadOnlyDictionary<string, LambdaEnvironment.GlobalItem>
+    public sealed class GlobalItemMap : IEnumerable<KeyValuePair<string, LambdaEnvironment.GlobalItem>>
     {
         public static readonly GlobalItemMap Empty = new GlobalItemMap(ImmutableSortedDictionary<string, LambdaEnvironment.GlobalItem>.Empty);
 
@@ -154,10 +154,6 @@ namespace TreeLanguage.Core.TypeChecking
         }
 
         public bool TryGetValue(string key, out LambdaEnvironment.GlobalItem value) => items.TryGetValue(key, out value);
-        public LambdaEnvironment.GlobalItem this[string key] => items[key];
-        public IEnumerable<string> Keys => items.Keys;
-        public IEnumerable<LambdaEnvironment.GlobalItem> Values => items.Values;
-        public int Count => items.Count;
         public bool ContainsKey(string key) => items.ContainsKey(key);
         public IEnumerator<KeyValuePair<string, LambdaEnvironment.GlobalItem>> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -191,19 +187,15 @@ namespace TreeLanguage.Core.TypeChecking
             public ILambdaTerm Term { get; }
             /// <summary>The value of a native global, else null.</summary>
             public Func<IContext, IStackAction<ILambdaValue>> Value { get; }
-
-            public override string ToString() => Type.ContainedType.ToString();
         }
 
         /// <summary>A mutable layer over a base environment, which stays unchanged.</summary>
         public sealed class EnvironmentBuilder : ITypeEnvironment
         {
-            private readonly ITypeEnvironment baseEnvironment;
             private LambdaEnvironment current;
 
             internal EnvironmentBuilder(ITypeEnvironment baseEnvironment)
             {
-                this.baseEnvironment = baseEnvironment;
                 current = new LambdaEnvironment(baseEnvironment.GlobalItems, baseEnvironment.ExtraInfo);
             }
 

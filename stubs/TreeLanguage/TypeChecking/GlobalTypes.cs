@@ -1,7 +1,6 @@
 // Replacement for the unavailable TreeLanguage library: global type schemes and their attributes.
 using System.Collections.Generic;
 using System.Linq;
-using TreeLanguage.Core.TypeChecking;
 using Utilities;
 
 namespace TreeLanguage.Core
@@ -80,8 +79,6 @@ namespace TreeLanguage.Core.TypeChecking
                 var fresh = bound.ToDictionary(v => v, v => (MetaType)new TypeVariable(v.Name));
                 return ContainedType.Map(v => fresh.TryGetValue(v, out var f) ? f : v);
             }
-
-            public override string ToString() => ContainedType.ToString();
         }
     }
 }

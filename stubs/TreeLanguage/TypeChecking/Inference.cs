@@ -150,8 +150,6 @@ namespace TreeLanguage.Core.TypeChecking
 
         public MetaType Apply(MetaType type) => Substitutions.Apply(map, type);
 
-        public Unifier Copy() => new Unifier(new Dictionary<TypeVariable, MetaType>(map));
-
         private MetaType Resolve(MetaType type)
         {
             while (type is TypeVariable v && map.TryGetValue(v, out var bound))

@@ -11,8 +11,6 @@ namespace TreeLanguage.Core.TypeChecking
     [Flags]
     public enum CandidateType
     {
-        /// <summary>Only the local variables that fit.</summary>
-        Locals = 0,
         /// <summary>Also literals and applications (with placeholder arguments) that fit.</summary>
         AnyPlaceholder = 1,
         /// <summary>Also the globals of the environment.</summary>
