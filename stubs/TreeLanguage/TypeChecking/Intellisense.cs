@@ -11,9 +11,9 @@ namespace TreeLanguage.Core.TypeChecking
     [Flags]
     public enum CandidateType
     {
-        /// <summary>Also literals and applications (with placeholder arguments) that fit.</summary>
+        /// <summary>Literals and applications (with placeholder arguments) that fit, besides the local variables.</summary>
         AnyPlaceholder = 1,
-        /// <summary>Also the globals of the environment.</summary>
+        /// <summary>The globals of the environment, besides the local variables.</summary>
         GlobalMetaScope = 2,
     }
 
