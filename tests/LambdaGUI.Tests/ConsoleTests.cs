@@ -11,8 +11,11 @@ namespace LambdaGUI.Tests
     public class ConsoleTests
     {
         [Fact]
-        public void StartRefusesAFileThatDoesNotTypeCheck()
+        public void StartLoadsTheExampleAndRefusesAFileThatDoesNotTypeCheck()
         {
+            Assert.Equal(
+                new[] { "Demo.Square", "Demo.Describe", "Demo.Numbers", "Demo.Point", "Demo.Greet", "Demo.Count" },
+                Program.LoadProject(Ui.DemoCode).EnvManager.OfType<TreeLanguage.Core.INamedTopElement>().Select(e => e.Name));
             var file = Path.GetTempFileName();
             File.WriteAllText(file, "Demo.Bad\n    @Demo.Missing\n");
             Assert.Equal(1, Program.Main(new[] { file }));
