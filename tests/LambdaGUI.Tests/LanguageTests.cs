@@ -62,6 +62,14 @@ Demo.Square
         *
             x
             x
+Demo.Steps
+    $regionstart Greeting
+    @IO.Write
+        ""step ""
+    $regionend
+    return
+        @Demo.Square
+            3
 ";
 
         [Fact]
@@ -74,6 +82,7 @@ Demo.Square
             Assert.Equal("a -> a", types["Demo.Id"]);
             Assert.Equal("Action {a: String, b: Number}", types["Demo.Swap"]);
             Assert.Equal("List Number", types["Demo.Both"]);
+            Assert.Equal("Action Number", types["Demo.Steps"]);
 
             var mismatch = Assert.Throws<TypeCheckingException>(() => Program.LoadProject("Demo.Bad\n    if\n        true\n        1\n        \"one\"\n"));
             Assert.Contains("Number", mismatch.Message);
@@ -91,6 +100,7 @@ Demo.Square
                 await session.EnterAndWait("@Demo.Odd 7", "true");
                 await session.EnterAndWait("if (@Demo.Even 4) 1 (/ 1 0)", "1");
                 await session.EnterAndWait("list", "[]");
+                await session.EnterAndWait("@Demo.Steps", "step 9");
             }
         });
     }
