@@ -105,7 +105,7 @@ namespace LambdaGUI.Tests
         });
 
         [Fact]
-        public void DatabaseEntryEditorSavesValidJson() => Ui.Run(async () =>
+        public void DatabaseEntryEditorSavesValidJsonAndEntriesInUseStay() => Ui.Run(async () =>
         {
             using (var session = new Session())
             {
@@ -124,6 +124,14 @@ namespace LambdaGUI.Tests
                 text.Text = "\"many\"";
                 Assert.Equal(1, Ui.ClosingMessageBoxes(save.PerformClick));
                 await session.EnterAndWait("@Demo.Limit", "42");
+
+                // An entry that a definition uses cannot be removed.
+                var describe = await OpenDefinition(session, "Demo.Describe");
+                Retype(describe, Find(describe, "10"), "@Demo.Limit");
+                await session.EnterAndWait("@Demo.Describe 30", "\"small\"");
+                session.Enter("@Database.Remove \"Demo.Limit\"");
+                await Ui.Until(() => Editor<StackErrorView>()?.Error.Exception is TreeLanguage.Core.TypeChecking.TypeCheckingException, "the refusal");
+                await session.EnterAndWait("@Database.Contains \"Demo.Limit\"", "true");
             }
         });
 
