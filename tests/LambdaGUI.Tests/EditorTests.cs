@@ -55,6 +55,7 @@ namespace LambdaGUI.Tests
                 Assert.Contains("Number", info.Title + info.Text + info.Header);
                 var candidates = ((ICodeCompletionSource)Editor<TopElementEditor>()).GetCodeCompletionItems(limit).Keys.Select(c => c.Text).ToList();
                 Assert.Contains("n", candidates);
+                Assert.Contains("0", candidates);
                 Assert.DoesNotContain(candidates, c => c.StartsWith("\""));
 
                 Retype(describe, limit, "5");
