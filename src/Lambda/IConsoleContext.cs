@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 using TreeLanguage.Core;
 using TreeLanguage.Core.Cache;
 using TreeLanguage.Core.LambdaEnvironment;
@@ -18,9 +17,6 @@ namespace LambdaGUI.Lambda
         Forms.ITopElementEditor Editor { get; }
         IConverter Converter { get; }
         IExtraInfo ExtraInfo { get; }
-        bool Disposed { get; }
         RunInfo PrepareToRun(ILambdaTerm term);
-        Task PrepareForExecution();
-        Task PrepareForEdition();
     }
 }

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Utilities;
 
 namespace LambdaGUI.Utils
 {
@@ -28,9 +27,5 @@ namespace LambdaGUI.Utils
     /// </summary>
     public interface IEditorManager
     {
-        IEditorContainer this[IObservableSet<object> collection] { get; set; }
-        bool ReadOnly { get; set; }
-        IMaybe<IEditorForm> Edit(object element);
-        IMaybe<IEditorForm> FindEditor(object element);
     }
 }
