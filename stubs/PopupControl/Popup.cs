@@ -1,6 +1,7 @@
 // Replacement for the unavailable PopupControl library: a drop-down that hosts a content control and can be resized.
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace PopupControl
@@ -69,13 +70,25 @@ namespace PopupControl
             Content.Focus();
         }
 
-        /// <summary>Gives the focus back to the control that had it when the popup opened.</summary>
+        /// <summary>
+        /// Gives the focus back to the control that had it when the popup opened, and the keys: Mono hands them
+        /// all to a drop-down until a click dismisses it, even once it is closed.
+        /// </summary>
         protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
         {
             base.OnClosed(e);
+            typeof(ToolStrip).GetProperty("KeyboardActive", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(this, false);
             if (returnFocus != null && !returnFocus.IsDisposed)
                 returnFocus.Focus();
             returnFocus = null;
+        }
+
+        /// <summary>A popup disposed while open closes first, so that it does not keep the keys.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Close();
+            base.Dispose(disposing);
         }
 
         private static Control FocusedControl(Control control)
@@ -85,9 +98,13 @@ namespace PopupControl
             return control;
         }
 
+        /// <summary>
+        /// Mono hands every key to the open drop-down before the focused control; while the content has the
+        /// focus, its keys go on to it instead of moving among the drop-down's items.
+        /// </summary>
         protected override bool ProcessDialogKey(Keys keyData)
         {
-            if (AcceptAlt && (keyData & Keys.Alt) == Keys.Alt)
+            if (Content.ContainsFocus || AcceptAlt && (keyData & Keys.Alt) == Keys.Alt)
             {
                 return false;
             }

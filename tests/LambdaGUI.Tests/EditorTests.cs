@@ -58,7 +58,16 @@ namespace LambdaGUI.Tests
                 Assert.Contains("0", candidates);
                 Assert.DoesNotContain(candidates, c => c.StartsWith("\""));
 
-                Retype(describe, limit, "5");
+                // Tab and a key as the keyboard sends them: with the completion list open, then once it is closed.
+                describe.EditToken(limit, HorizontalDirection.Right);
+                describe.Type("5");
+                Ui.Post(Ui.FocusedWindow, Ui.WM_KEYDOWN, (int)Keys.Tab);
+                await Ui.Until(() => !describe.Editing, "Tab to commit the edition");
+                var keys = 0;
+                var control = Ui.Find<TokenEditorControl>(describe);
+                control.KeyDown += (s, e) => keys++;
+                Ui.Post(control.Handle, Ui.WM_KEYDOWN, (int)Keys.Z);
+                await Ui.Until(() => keys == 1, "the editor's keys once the list is closed");
                 await session.EnterAndWait("@Demo.Describe 7", "\"large\"");
                 describe.Undo();
                 await session.EnterAndWait("@Demo.Describe 7", "\"small\"");

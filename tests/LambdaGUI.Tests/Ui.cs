@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -94,6 +95,21 @@ namespace LambdaGUI.Tests
                 closer.Dispose();
             }
             return shown;
+        }
+
+        public const int WM_KEYDOWN = 0x100, WM_CHAR = 0x102, WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202;
+
+        private static readonly Type XplatUI = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+
+        public static IntPtr FocusedWindow => (IntPtr)XplatUI.GetMethod("GetFocus", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+
+        /// <summary>
+        /// Posts a message to the window, as the keyboard and the mouse do, for the message loop to route.
+        /// </summary>
+        public static void Post(IntPtr window, int message, int wParam, int lParam = 0)
+        {
+            var post = XplatUI.GetMethods(BindingFlags.Static | BindingFlags.NonPublic).Single(m => m.Name == "PostMessage" && m.GetParameters().Length == 4);
+            post.Invoke(null, new[] { window, Enum.ToObject(post.GetParameters()[1].ParameterType, message), (IntPtr)wParam, (IntPtr)lParam });
         }
 
         public static T Find<T>(Control parent, string name = null) where T : Control
