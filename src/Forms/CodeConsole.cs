@@ -45,6 +45,10 @@ namespace LambdaGUI.Forms
                     e.Handled = true;
                 else if (SelectionStart < Console.InputStart)
                     Select(TextLength, 0);
+                else if (SelectionStart == Console.InputStart)
+                    // A click past the end of the output's last line leaves Mono's caret behind that line's break, at
+                    // the typed line's index but in the output line: selecting the index again puts it in the typed line.
+                    Select(SelectionStart, SelectionLength);
                 base.OnKeyPress(e);
             }
         }

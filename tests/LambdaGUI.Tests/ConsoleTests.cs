@@ -28,6 +28,19 @@ namespace LambdaGUI.Tests
             using (var session = new Session())
             {
                 Assert.Contains("49", await session.EnterAndWait("@Demo.Square 7", "49"));
+                // A click past the end of the last output line (an echo: a Void result prints nothing), then typing:
+                // the characters go into the typed line.
+                await session.EnterAndWait("@IO.Write \"\"", "");
+                var click = session.Box.GetPositionFromCharIndex(session.Box.TextLength - 2).Y + 2 << 16 | session.Box.Width - 10;
+                Ui.Post(session.Box.Handle, Ui.WM_LBUTTONDOWN, 1, click);
+                Ui.Post(session.Box.Handle, Ui.WM_LBUTTONUP, 0, click);
+                foreach (var c in "@Demo.Sq")
+                    Ui.Post(session.Box.Handle, Ui.WM_CHAR, c);
+                await Ui.Until(() => session.Output.EndsWith("@Demo.Sq"), "the typed characters");
+                Assert.Equal(new[] { "@IO.Write \"\"", "@Demo.Sq" }, session.Box.Lines.Skip(session.Box.Lines.Length - 2));
+                Ui.Post(session.Box.Handle, Ui.WM_KEYDOWN, (int)System.Windows.Forms.Keys.Tab);
+                await Ui.Until(() => session.Box.Lines.Last() == "@Demo.Square", "the completion");
+                Assert.Contains("9", await session.EnterAndWait(" 3", "9"));
                 Assert.Contains("\"large\"", await session.EnterAndWait("@Demo.Describe 12", "large"));
                 await session.EnterAndWait("@Demo.Square \"a\"", "Internal Error: ");
                 await session.EnterAndWait("@Demo.Square (", "Internal Error: ");
