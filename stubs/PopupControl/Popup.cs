@@ -1,6 +1,8 @@
 // Replacement for the unavailable PopupControl library: a drop-down that hosts a content control and can be resized.
 using System;
+using System.Collections;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -65,18 +67,20 @@ namespace PopupControl
 
         protected override void OnOpened(EventArgs e)
         {
-            returnFocus = FocusedControl(Form.ActiveForm);
+            returnFocus = FocusedControl(Application.OpenForms);
             base.OnOpened(e);
             Content.Focus();
         }
 
         /// <summary>
         /// Gives the focus back to the control that had it when the popup opened, and the keys: Mono hands them
-        /// all to a drop-down until a click dismisses it, even once it is closed.
+        /// all to a drop-down until a click dismisses it, even once it is closed or only hidden.
         /// </summary>
-        protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
+        protected override void OnVisibleChanged(EventArgs e)
         {
-            base.OnClosed(e);
+            base.OnVisibleChanged(e);
+            if (Visible)
+                return;
             typeof(ToolStrip).GetProperty("KeyboardActive", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(this, false);
             if (returnFocus != null && !returnFocus.IsDisposed)
                 returnFocus.Focus();
@@ -91,12 +95,9 @@ namespace PopupControl
             base.Dispose(disposing);
         }
 
-        private static Control FocusedControl(Control control)
-        {
-            while (control is ContainerControl container && container.ActiveControl != null)
-                control = container.ActiveControl;
-            return control;
-        }
+        /// <summary>The focused control among these and their children, found without asking which form is active.</summary>
+        private static Control FocusedControl(IEnumerable controls)
+            => controls.Cast<Control>().Where(c => c.ContainsFocus).Select(c => c.Focused ? c : FocusedControl(c.Controls)).FirstOrDefault();
 
         /// <summary>
         /// Mono hands every key to the open drop-down before the focused control; while the content has the

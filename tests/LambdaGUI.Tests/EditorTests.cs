@@ -71,6 +71,18 @@ namespace LambdaGUI.Tests
                 await session.EnterAndWait("@Demo.Describe 7", "\"large\"");
                 describe.Undo();
                 await session.EnterAndWait("@Demo.Describe 7", "\"small\"");
+
+                // A candidate chosen with Down and committed with Tab; the keys go on to the editor.
+                describe.EditToken(Find(describe, "10"), HorizontalDirection.Right);
+                var list = (CodeCompletionListBox)Control.FromHandle(Ui.FocusedWindow);
+                Ui.Post(Ui.FocusedWindow, Ui.WM_KEYDOWN, (int)Keys.Down);
+                await Ui.Until(() => (list.SelectedItem as CodeCompletionData?)?.Text == "n", "Down to choose n");
+                Ui.Post(Ui.FocusedWindow, Ui.WM_KEYDOWN, (int)Keys.Tab);
+                await Ui.Until(() => !describe.Editing, "Tab to commit the candidate");
+                Ui.Post(Ui.FocusedWindow, Ui.WM_KEYDOWN, (int)Keys.Z);
+                await Ui.Until(() => keys == 2, "the editor's keys once the candidate is committed");
+                await session.EnterAndWait("@Demo.Describe 7", "\"large\"");
+                describe.Undo();
                 Assert.Equal(1, Ui.ClosingMessageBoxes(() => Retype(describe, Find(describe, "10"), "\"ten\"")));
                 Assert.Equal("10", Find(describe, "10").HiddenText);
 
