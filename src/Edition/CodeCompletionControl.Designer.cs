@@ -13,9 +13,9 @@ namespace LambdaGUI.Edition
         /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
-            if (disposing && (components != null))
+            if (disposing)
             {
-                components.Dispose();
+                components?.Dispose();
                 this.DoDispose();
             }
             base.Dispose(disposing);

@@ -250,6 +250,7 @@ namespace LambdaGUI.Edition
         private void DoDispose()
         {
             GlobalHook.MouseMove -= GlobalHook_MouseMove;
+            GlobalHook.Dispose();
             Disposables.Dispose();
             CompletionForm.Dispose();
             Root = null;
@@ -301,7 +302,7 @@ namespace LambdaGUI.Edition
                         var loc = PointToScreen(GetTokenBottomLeft(Edition.Value)) + new Size(0, 4);
                         // If the popup would run past the bottom of the screen's working area, it
                         // is placed above the token instead, 8 pixels higher plus its own height.
-                        if (Screen.FromPoint(loc).WorkingArea.Height < loc.Y + CompletionForm.Height)
+                        if (Screen.FromPoint(loc).WorkingArea.Bottom < loc.Y + CompletionForm.Height)
                         {
                             loc = PointToScreen(GetTokenTopLeft(Edition.Value)) - new Size(0, 8 + CompletionForm.Height);
                         }
@@ -1107,9 +1108,9 @@ namespace LambdaGUI.Edition
                                 // A word start right at the caret is skipped in favour of the next
                                 // one, and the edition end is used when there is none.
                                 var match = TokenEditor.WordStartRegex.Match((string)Editor.Code, info.Selection.End, info.Edition.End - info.Selection.End);
-                                if (match != null && match.Success)
+                                if (match != null)
                                 {
-                                    var next = match.NextMatch();
+                                    var next = match.Success && match.Index == info.Selection.End ? match.NextMatch() : match;
                                     if (next != null && next.Success)
                                         Editor.ModifySelection(next.Index, e.Shift);
                                     else
@@ -1256,8 +1257,9 @@ namespace LambdaGUI.Edition
             EditionInfo.Do(info =>
             {
                 // Enter, Tab, Backspace and Space are left out here because HandleKeyDown already
-                // acts on them. Control combinations are handled as shortcuts.
-                if (!ModifierKeys.HasFlag(Keys.Control) &&
+                // acts on them. Control combinations are handled as shortcuts; Control with Alt is
+                // AltGr, which types a character.
+                if ((!ModifierKeys.HasFlag(Keys.Control) || ModifierKeys.HasFlag(Keys.Alt)) &&
                     e.KeyChar != '\r' &&
                     e.KeyChar != '\t' &&
                     e.KeyChar != '\b' &&
@@ -1390,7 +1392,7 @@ namespace LambdaGUI.Edition
             // height.
             var lines = e.Delta * SystemInformation.MouseWheelScrollLines / SystemInformation.MouseWheelScrollDelta;
 
-            AutoScrollPosition = new Point(0,
+            AutoScrollPosition = new Point(HorizontalScroll.Value,
                 (VerticalScroll.Value - lines * Editor.FontSize.Height).Clamp(VerticalScroll.Minimum, VerticalScroll.Maximum));
         }
 

@@ -242,7 +242,9 @@ namespace LambdaGUI.Edition
 			// Measuring twelve chars and dividing shrinks the rounding error. For example, a width
 			// of 110 px gives 110 / 12 ≈ 9.17, which rounds to 9 px per char.
 			const string alotOfChars = "XXXXXXXXXXXX"; // TextRenderer.MeasureText rounds the result to an integer, which is not enough precision to rely on. Therefore we'll read the width of many chars at once.
-			var size = TextRenderer.MeasureText(CreateGraphics(), alotOfChars, Font, max, TextFormatFlags.NoPadding);
+			Size size;
+			using (var graphics = CreateGraphics())
+				size = TextRenderer.MeasureText(graphics, alotOfChars, Font, max, TextFormatFlags.NoPadding);
 			// Line spacing is added above and below each row. Painting then offsets the text by
 			// _LineSpacing so it sits in the middle of the row.
 			FontSize = new Size(Convert.ToInt32((double)size.Width / alotOfChars.Length), size.Height + _LineSpacing * 2); // There doesn't usually seem to be a width difference between chars though. I don't know if system can actually have a non-monowidth font. Even so, there may be a difference in the width of a character in different positions depending on RenderingHint.
@@ -263,6 +265,7 @@ namespace LambdaGUI.Edition
 			Invalidate();
 			// This is rebuilt on every font or spacing change so that colour 18 blocks follow the
 			// current font.
+			Italic?.Dispose();
 			Italic = new Font(Font, FontStyle.Bold | FontStyle.Italic);
 		}
 

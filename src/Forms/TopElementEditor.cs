@@ -282,6 +282,8 @@ namespace LambdaGUI.Forms
         private void DoDispose()
         {
             MainDisposables.Dispose();
+            // Detaches the SetChanged handler from the page's manager.
+            EnvPage = null;
         }
 
         private void UpdateTokenEditorRoot()

@@ -37,12 +37,13 @@ namespace LambdaGUI.Lambda
 					IStackAction<T> result = StackMonad.Empty<T>();
 
 					// Action must eventually call receiveValue or the token must be cancelled,
-					// otherwise WaitOne below blocks this thread forever.
+					// otherwise WaitOne below blocks this thread forever. A value that arrives
+					// after the abort finds the event disposed and is dropped.
 					SyncContext.InvokeIfRequired(() => 
 						Action(errorMonad =>
 							{
 								result = errorMonad.Read(value => value.Complete(), error => error.Fail<T>());
-								reset.Set();
+								try { reset.Set(); } catch (ObjectDisposedException) { }
 							}));
 
 					// Must not run on the interface thread: when the callback is queued there,

@@ -53,9 +53,8 @@ namespace LambdaGUI.Lambda
       // Built from the unsynchronized sources so owner and controls are combined before being
       // marshaled together.
       OwnedControlsProperty = PropertySource.Merge(runnerOwnerProperty, availableControlsProperty, (o, ac) => new OwnedControls(o, ac)).Synchronize(syncContext);
-      // Derived from the unsynchronized controls source, so this property is not marshaled to the
-      // interface thread.
-      TaskStateProperty = availableControlsProperty.Select(ac => ac.AsState());
+      // Derived from the synchronized controls, so it changes on the interface thread like them.
+      TaskStateProperty = AvailableControlsProperty.Select(ac => ac.AsState());
 
       Runner.StackChanged += Runner_StackChanged;
     }

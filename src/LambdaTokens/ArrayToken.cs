@@ -20,8 +20,8 @@ namespace LambdaGUI.LambdaTokens
         }
     }
     /// <summary>
-    /// Shows a global assignment; only the value token is displayed, and only the name accepts
-    /// edits.
+    /// Shows a global assignment: the name, with the value on its own line under it; only the
+    /// name accepts edits.
     /// </summary>
     public sealed class AssignmentToken : LambdaTokenContainer
     {
@@ -35,8 +35,7 @@ namespace LambdaGUI.LambdaTokens
             this.NameToken = new AssignmentNameToken(envPage, this.Assignment.Name);
             this.ValueToken = LambdaToken.Create(envPage, this.Assignment.Value);
             
-            // The name token is not added as a child, so it is not displayed.
-            var children = Countable.Units<Dummy.Token>(this.ValueToken);
+            var children = Countable.Units<Dummy.Token>(this.NameToken, new LineBreakToken(true, this.ValueToken));
 
             this.SetChildren(children);
         }

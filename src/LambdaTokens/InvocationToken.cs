@@ -23,8 +23,8 @@ namespace LambdaGUI.LambdaTokens
         }
         public override TokenOptions GetChildOptions(LambdaToken child)
         {
-            // After the function means a new first argument.
-            if (ReferenceEquals(child, this.FunctionToken)) return TokenOptions.Edit | TokenOptions.InsertAfter;
+            // After the function means a new first argument, where the arguments can be edited.
+            if (ReferenceEquals(child, this.FunctionToken)) return TokenOptions.Edit | (this.FixedArguments || !this.CanEditArguments ? TokenOptions.None : TokenOptions.InsertAfter);
             return base.GetChildOptions(child);
         }
         public override void InsertAfterChild(LambdaToken child)

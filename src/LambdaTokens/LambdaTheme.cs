@@ -38,9 +38,8 @@ namespace LambdaGUI.LambdaTokens
         public void Save(string path)
         {
             var serializer = new XmlSerializer(typeof(LambdaTheme));
-            // OpenWrite does not truncate: if the new XML is shorter than the old file, the old
-            // bytes are left at the end.
-            using (var stream = System.IO.File.OpenWrite(path))
+            // Create truncates, so no bytes of a longer old file are left at the end.
+            using (var stream = System.IO.File.Create(path))
                 serializer.Serialize(stream, this);
         }
     }

@@ -106,9 +106,8 @@ namespace LambdaGUI.LambdaTokens
                 // still works.
                 if (Element is ILambdaTerm trm)
                 {
-                    // The indexer throws if the term has no entry in TermInfos; unlike
-                    // GetTermInfo, no TryGetValue is used here.
-                    if (EnvPage.EnvManager.Environment.ExtraInfo.TermInfos[trm].IndependentType is NamedType nt)
+                    // A term with no entry in TermInfos keeps the compile error.
+                    if (EnvPage.EnvManager.Environment.ExtraInfo.TermInfos.TryGetValue(trm, out var info) && info.IndependentType is NamedType nt)
                     {
                         if (nt.Name == TL.BuiltInTypes.String.ToString())
                         {

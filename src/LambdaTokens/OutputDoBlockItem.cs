@@ -56,7 +56,7 @@ namespace LambdaGUI.LambdaTokens
                 return
                     (Output.HasValue ? TokenOptions.Edit : TokenOptions.None) |
                     TokenOptions.Remove |
-                    TokenOptions.InsertHorizAfter;
+                    TokenOptions.InsertAfter;
             }
             else
             {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using LambdaGUI.Forms;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Utils;
+using Utilities;
 using Xunit;
 
 namespace LambdaGUI.Tests
@@ -85,6 +86,8 @@ namespace LambdaGUI.Tests
 
                 var pauses = 0;
                 runner.StackChangedAsync += (s, e) => pauses++;
+                var offThread = false;
+                runner.TaskStateProperty.Subscribe(state => offThread |= session.Form.InvokeRequired);
                 runner.Resume(true);
                 await Ui.Until(() => pauses == 1 && runner.AvailableControls.AsState() == TaskState.Paused, "a step");
                 run.PerformClick();
@@ -94,6 +97,7 @@ namespace LambdaGUI.Tests
                 stop.PerformClick();
                 await Ui.Until(() => runner.AvailableControls.AsState() == TaskState.Inactive && run.Enabled, "the stop");
                 Assert.DoesNotContain("Internal Error", session.Output);
+                Assert.False(offThread);
 
                 session.Button("clearButton").PerformClick();
                 Assert.DoesNotContain("Demo.Count", session.Output);

@@ -123,6 +123,14 @@ namespace LambdaGUI.Tests
                 point.InsertBefore(label, false);
                 Assert.Equal(new[] { "x", "member1", "label" }, Tokens(point.Root.Token).OfType<ParameterToken>().Select(t => t.HiddenText));
                 await session.EnterAndWait("^{x: Number, member1: a, label: String}", "Demo.Point ::");
+                Retype(point, Find(point, "Demo.Point"), "Demo.Spot");
+                await session.EnterAndWait("^{x: Number, member1: a, label: String}", "Demo.Spot ::");
+
+                // Enter at the end of a line's output adds a line below it.
+                var greet = await OpenDefinition(session, "Demo.Greet");
+                greet.EditToken(Tokens(greet.Root.Token).OfType<DoBlockItemParameterToken>().Single(), HorizontalDirection.Right);
+                greet.FireKeyDown(Keys.Return, false);
+                Assert.Single(Tokens(greet.Root.Token).OfType<PlaceholderToken>());
             }
         });
 
@@ -182,6 +190,12 @@ namespace LambdaGUI.Tests
             var theme = LambdaTheme.Load("Contents\\LambdaTheme.xml");
             Assert.Equal(Enum.GetValues(typeof(LambdaColor)).Length, theme.Colors.Length);
             Assert.Equal(System.Drawing.ColorTranslator.FromHtml(theme.GetColor(LambdaColor.Keyword)), LambdaColors.GetColor(LambdaColor.Keyword));
+            var saved = System.IO.Path.GetTempFileName();
+            theme.SetColor(LambdaColor.Text, new string('0', 200));
+            theme.Save(saved);
+            theme.SetColor(LambdaColor.Text, "Red");
+            theme.Save(saved);
+            Assert.Equal("Red", LambdaTheme.Load(saved).GetColor(LambdaColor.Text));
             using (var editor = new TopElementEditor())
                 Assert.Equal(System.Drawing.ColorTranslator.FromHtml(theme.GetColor(LambdaColor.LightBackground)).ToArgb(), Ui.Find<Control>(editor).BackColor.ToArgb());
             await Task.CompletedTask;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using TreeLanguage.Core.TypeChecking;
 using Xunit;
@@ -70,6 +71,8 @@ Demo.Steps
     return
         @Demo.Square
             3
+Demo.Half
+    0.5
 ";
 
         [Fact]
@@ -94,8 +97,13 @@ Demo.Steps
         [Fact]
         public void ProgramsEvaluateLazilyAndInSequence() => Ui.Run(async () =>
         {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using (var session = new Session(Code))
             {
+                // Number literals are written with a dot whatever the culture.
+                await session.EnterAndWait("+ @Demo.Half 1.25", "1.75");
+                CultureInfo.CurrentCulture = culture;
                 Assert.Contains("\"a\": \"two\"", await session.EnterAndWait("@Demo.Swap", "}"));
                 await session.EnterAndWait("@Demo.Odd 7", "true");
                 await session.EnterAndWait("if (@Demo.Even 4) 1 (/ 1 0)", "1");

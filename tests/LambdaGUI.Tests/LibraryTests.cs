@@ -133,6 +133,7 @@ namespace LambdaGUI.Tests
             stop.Cancel();
             var result = await stopped;
             Assert.Throws<StackMonadNoResultException>(() => result.Value);
+            later(new StringValue("too late"));
         });
     }
 }

@@ -162,6 +162,8 @@ namespace LambdaGUI.Tests
         {
             var start = Output.Length + line.Length;
             Enter(line);
+            // The run's start reaches the interface thread as a posted message.
+            await Task.Yield();
             await Ui.Until(() => Output.IndexOf(expected, start, StringComparison.Ordinal) >= 0, $"'{expected}' after '{line}' in:\n{Output}");
             await Ui.Until(() => Idle, $"the end of '{line}'");
             return Output.Substring(start);

@@ -263,8 +263,8 @@ namespace LambdaGUI.LambdaTokens.Parsing
 					case TokenType.String:
 						return LambdaCompiler.CompileString(generator, parseNode);
 					case TokenType.Numeric:
-						// Parsed with the current culture's number format.
-						return generator.Term.CreateNumber(double.Parse(parseNode.Token.Text));
+						// Literals are written with a dot, whatever the current culture.
+						return generator.Term.CreateNumber(double.Parse(parseNode.Token.Text, System.Globalization.CultureInfo.InvariantCulture));
 					case TreeLanguage.Parsing.TokenType.Keywords:
 						return CompileVariable(generator, indentNode);
 					case TreeLanguage.Parsing.TokenType.Operator:

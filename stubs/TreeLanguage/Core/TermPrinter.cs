@@ -39,7 +39,7 @@ namespace TreeLanguage.Core
             return builder.ToString();
         }
 
-        public static string FormatNumber(double value) => value.ToString("R", CultureInfo.CurrentCulture);
+        public static string FormatNumber(double value) => value.ToString("R", CultureInfo.InvariantCulture);
 
         public static string FormatParameters(IReadOnlyList<ParameterElement> parameters)
         {

@@ -238,7 +238,7 @@ namespace TreeLanguage.Parsing
 
         private static ILambdaTerm CompileNumber(ICodedElementGenerator g, ParseNode node)
         {
-            if (!double.TryParse(node.FullText(), NumberStyles.Float, CultureInfo.CurrentCulture, out var value))
+            if (!double.TryParse(node.FullText(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                 throw new Exception($"Invalid number '{node.FullText()}'.");
             return g.Term.CreateNumber(value);
         }

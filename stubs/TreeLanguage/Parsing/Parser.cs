@@ -1,5 +1,4 @@
 // Replacement for the unavailable TreeLanguage library: the one-line grammars (indented-language node term and console term).
-using System.Globalization;
 using System.Linq;
 
 namespace TreeLanguage.Parsing
@@ -178,8 +177,7 @@ namespace TreeLanguage.Parsing
             if (char.IsDigit(c) || (c == '-' && s.Pos + 1 < s.Text.Length && char.IsDigit(s.Text[s.Pos + 1])))
             {
                 s.Pos++;
-                var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-                while (!s.AtEnd && (char.IsDigit(s.Char) || separator.IndexOf(s.Char) >= 0 || s.Char == '.'
+                while (!s.AtEnd && (char.IsDigit(s.Char) || s.Char == '.'
                     || ((s.Char == 'E' || s.Char == 'e') && s.Pos + 1 < s.Text.Length)
                     || ((s.Char == '+' || s.Char == '-') && (s.Text[s.Pos - 1] == 'E' || s.Text[s.Pos - 1] == 'e'))))
                     s.Pos++;
