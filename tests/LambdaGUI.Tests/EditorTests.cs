@@ -196,6 +196,7 @@ namespace LambdaGUI.Tests
             theme.SetColor(LambdaColor.Text, "Red");
             theme.Save(saved);
             Assert.Equal("Red", LambdaTheme.Load(saved).GetColor(LambdaColor.Text));
+            System.IO.File.Delete(saved);
             using (var editor = new TopElementEditor())
                 Assert.Equal(System.Drawing.ColorTranslator.FromHtml(theme.GetColor(LambdaColor.LightBackground)).ToArgb(), Ui.Find<Control>(editor).BackColor.ToArgb());
             await Task.CompletedTask;
