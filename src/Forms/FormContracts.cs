@@ -45,7 +45,7 @@ namespace LambdaGUI.Forms
     /// <summary>
     /// What the close button of a dock form does.
     /// </summary>
-    public enum DockCloseMose
+    public enum DockCloseMode
     {
         Hide,
         None,

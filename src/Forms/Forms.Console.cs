@@ -204,7 +204,7 @@ namespace LambdaGUI.Forms
             }
             catch (StackMonadException<ILambdaValue> e)
             {
-                new QuickDockForm(new StackErrorView { Error = e.StackError }, DockCloseMose.Close, null).Show();
+                new QuickDockForm(new StackErrorView { Error = e.StackError }, DockCloseMode.Close, null).Show();
             }
             catch (StackMonadNoResultException){}
             catch (Exception e)

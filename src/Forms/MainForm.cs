@@ -48,8 +48,8 @@ namespace LambdaGUI.Forms
         {
             var name = (element as INamedTopElement)?.Name;
             if (element is DatabaseElement<MemoryDatabaseItem>)
-                return new MemoryDatabaseItemEditor(Project.MemoryDatabase).CreateEditorForm(DockCloseMose.Close, name, null);
-            return new TopElementEditor { EnvPage = Project.Assignments, Runner = Runner }.CreateEditorForm(DockCloseMose.Close, name, null);
+                return new MemoryDatabaseItemEditor(Project.MemoryDatabase).CreateEditorForm(DockCloseMode.Close, name, null);
+            return new TopElementEditor { EnvPage = Project.Assignments, Runner = Runner }.CreateEditorForm(DockCloseMode.Close, name, null);
         }
 
         public void Edit(INamedTopElement element) => Editors.Edit(element);

@@ -9,7 +9,7 @@ namespace LambdaGUI.Forms
     /// </summary>
     public class TypedDockForm<T> : QuickDockForm where T : Control
     {
-        public TypedDockForm(T control, DockCloseMose closeMode, string caption = null) 
+        public TypedDockForm(T control, DockCloseMode closeMode, string caption = null) 
             : base(control, closeMode, caption)
         {
         }
@@ -26,7 +26,7 @@ namespace LambdaGUI.Forms
     /// </summary>
     public class QuickEditorForm<T> : TypedDockForm<T>, IQuickEditorForm where T : Control, IEditor
     {
-        public QuickEditorForm(T control, DockCloseMose closeMode, string caption = null) 
+        public QuickEditorForm(T control, DockCloseMode closeMode, string caption = null) 
             : base(control, closeMode, caption)
         {
         }
@@ -62,7 +62,7 @@ namespace LambdaGUI.Forms
 
     public static class QuickEditorFormExtensions
     {
-        public static QuickEditorForm<T> CreateEditorForm<T>(this T control, DockCloseMose closeMode, string caption, 
+        public static QuickEditorForm<T> CreateEditorForm<T>(this T control, DockCloseMode closeMode, string caption, 
             DockPanel dockPanel)
             where T : Control, IEditor
         {

@@ -18,7 +18,7 @@ namespace LambdaGUI.Forms
         /// Wraps any control so it can be docked; status and button status come from the control
         /// when it provides them, otherwise fixed null sources.
         /// </summary>
-        public QuickDockForm(Control control, DockCloseMose closeMode, string caption = null)
+        public QuickDockForm(Control control, DockCloseMode closeMode, string caption = null)
         {
             this.InitializeComponent();
             this.Control = control;
@@ -27,15 +27,15 @@ namespace LambdaGUI.Forms
             ButtonStatusProperty = (control as IHasButtonStatus)?.ButtonStatusProperty ?? PropertySource.Return((ButtonStatus)null);
             switch (closeMode)
             {
-                case DockCloseMose.Hide:
+                case DockCloseMode.Hide:
                     // Hide falls through to the Close branch, so the fill docking and caption
                     // handling are shared by all three valid modes.
-                    this.HideOnClose = true; goto case DockCloseMose.Close;
-                case DockCloseMose.None:
+                    this.HideOnClose = true; goto case DockCloseMode.Close;
+                case DockCloseMode.None:
                     this.CloseButton = false;
                     // None removes the close button, then shares the Close branch as well.
-                    this.CloseButtonVisible = false; goto case DockCloseMose.Close;
-                case DockCloseMose.Close:
+                    this.CloseButtonVisible = false; goto case DockCloseMode.Close;
+                case DockCloseMode.Close:
                     control.Dock = DockStyle.Fill;
                     if (caption == null)
                         this.DataBindings.Add("Text", control, "Text", true, DataSourceUpdateMode.Never);
