@@ -1,37 +1,27 @@
+using LambdaGUI.Utils;
 using System;
-using Utilities;
-using TreeLanguage.Utils;
 
 namespace LambdaGUI.Edition
 {
-    using System.Windows.Forms;
-    using TreeLanguage.Core.Runtime;
-
-    /// <summary>
-    /// Tells whether editing is about to commit, along with the value parsed from the text.
-    /// </summary>
-    public class BeforeStopEditingEventArgs : EventArgs
+    // Represents a completed edition of a text editor, as a new range of text and the new range of the selection.
+    public struct EditionInfo
     {
-        public bool WillCommit { get; }
-        public object Parsed { get; }
+        public readonly Range Edition;
+        public readonly Range Selection;
 
-        public BeforeStopEditingEventArgs(bool willCommit, object parsed)
+        public EditionInfo(Range edition, Range selection)
         {
-            WillCommit = willCommit;
-            Parsed = parsed;
+            // The selection must lie within the edited range; otherwise construction throws.
+            if (!edition.Contains(selection))
+                throw new ArgumentException("Edition must contain selection.");
+            Edition = edition;
+            Selection = selection;
         }
-    }
 
-    /// <summary>
-    /// Code is settable so a handler can change the text before it is parsed.
-    /// </summary>
-    public class BeforeParseEventArgs : EventArgs
-    {
-        public string Code { get; set; }
-
-        public BeforeParseEventArgs(string code)
-        {
-            Code = code;
-        }
+        /// <summary>
+        /// Returns a copy with the same edited range, so the new selection is checked against it.
+        /// </summary>
+        public EditionInfo SetSelection(Range selection)
+            => new EditionInfo(Edition, selection);
     }
 }
