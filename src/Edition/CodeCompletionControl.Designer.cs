@@ -29,27 +29,27 @@ namespace LambdaGUI.Edition
         /// </summary>
         private void InitializeComponent()
         {
-            this.shitListBox1 = new LambdaGUI.Edition.CodeCompletionListBox();
+            this.listBox = new LambdaGUI.Edition.CodeCompletionListBox();
             this.SuspendLayout();
             // 
-            // shitListBox1
+            // listBox
             // 
-            this.shitListBox1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.listBox.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.shitListBox1.FormattingEnabled = true;
-            this.shitListBox1.IntegralHeight = false;
-            this.shitListBox1.Location = new System.Drawing.Point(3, 3);
-            this.shitListBox1.Margin = new System.Windows.Forms.Padding(0);
-            this.shitListBox1.Name = "shitListBox1";
-            this.shitListBox1.Size = new System.Drawing.Size(212, 131);
-            this.shitListBox1.TabIndex = 1;
+            this.listBox.FormattingEnabled = true;
+            this.listBox.IntegralHeight = false;
+            this.listBox.Location = new System.Drawing.Point(3, 3);
+            this.listBox.Margin = new System.Windows.Forms.Padding(0);
+            this.listBox.Name = "listBox";
+            this.listBox.Size = new System.Drawing.Size(212, 131);
+            this.listBox.TabIndex = 1;
             // 
             // CodeCompletionControl
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.Controls.Add(this.shitListBox1);
+            this.Controls.Add(this.listBox);
             this.Name = "CodeCompletionControl";
             this.Size = new System.Drawing.Size(218, 137);
             this.ResumeLayout(false);
@@ -58,6 +58,6 @@ namespace LambdaGUI.Edition
 
         #endregion
 
-        private CodeCompletionListBox shitListBox1;
+        private CodeCompletionListBox listBox;
     }
 }

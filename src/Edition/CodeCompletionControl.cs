@@ -14,11 +14,11 @@ namespace LambdaGUI.Edition
 			InitializeComponent();
 		}
 
-		public CodeCompletionListBox ListBox => shitListBox1;
+		public CodeCompletionListBox ListBox => listBox;
 
 		public TokenEditor Editor
 		{
-			get => shitListBox1.Editor;
+			get => listBox.Editor;
 			set => SetEditor(value);
 		}
 
@@ -40,18 +40,18 @@ namespace LambdaGUI.Edition
 
 		private void SetEditor(TokenEditor value)
 		{
-			if (shitListBox1.Editor != value)
+			if (listBox.Editor != value)
 			{
 				// The old editor's subscription is removed before the new one is set, so a
 				// replaced editor cannot keep filtering this list.
-				if (shitListBox1.Editor != null)
+				if (listBox.Editor != null)
 				{
-					Disposables.RemoveAndDispose(shitListBox1.Editor);
+					Disposables.RemoveAndDispose(listBox.Editor);
 				}
-				shitListBox1.Editor = value;
-				if (shitListBox1.Editor != null)
+				listBox.Editor = value;
+				if (listBox.Editor != null)
 				{
-					Disposables.Add(shitListBox1.Editor,
+					Disposables.Add(listBox.Editor,
 						Editor.EditedTextProperty.Subscribe(EditedTextChanged));
 				}
 			}
@@ -63,7 +63,7 @@ namespace LambdaGUI.Edition
 			// ignored.
 			if (this.Visible && editedText != null)
 			{
-				shitListBox1.FilterItems((string)editedText);
+				listBox.FilterItems((string)editedText);
 			}
 		}
 

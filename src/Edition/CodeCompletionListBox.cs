@@ -68,26 +68,26 @@ namespace LambdaGUI.Edition
             }
             bool match = false;
             int length = str.Length;
-            int itemCount = 0;
-            int num = 0;
-            while (itemCount < Items.Count)
+            int checkedCount = 0;
+            int index = 0;
+            while (checkedCount < Items.Count)
             {
-                itemCount++;
+                checkedCount++;
                 if (exact)
                 {
-                    match = (string.Compare(str, this.GetItemText(Items[num]), ignorecase, System.Globalization.CultureInfo.CurrentCulture) == 0);
+                    match = (string.Compare(str, this.GetItemText(Items[index]), ignorecase, System.Globalization.CultureInfo.CurrentCulture) == 0);
                 }
                 else
                 {
-                    match = (string.Compare(str, 0, this.GetItemText(Items[num]), 0, length, ignorecase, System.Globalization.CultureInfo.CurrentCulture) == 0);
+                    match = (string.Compare(str, 0, this.GetItemText(Items[index]), 0, length, ignorecase, System.Globalization.CultureInfo.CurrentCulture) == 0);
                 }
                 if (match)
                 {
-                    return num;
+                    return index;
                 }
-                // With num starting at 0, the modulo never wraps before itemCount stops the loop,
+                // With index starting at 0, the modulo never wraps before checkedCount stops the loop,
                 // so each item is checked once in order.
-                num = (num + 1) % Items.Count;
+                index = (index + 1) % Items.Count;
             }
             return -1;
         }
@@ -143,10 +143,10 @@ namespace LambdaGUI.Edition
         /// Keys of the group map are parents or uncategorized; anything not a key, such as a
         /// generated parent+child entry, counts as a child.
         /// </summary>
-        private ItemKind GetItemKind(CodeCompletionData name)
+        private ItemKind GetItemKind(CodeCompletionData item)
         {
             IMaybe<List<CodeCompletionData>> children;
-            if (this.Groups.TryGetValue(name, out children))
+            if (this.Groups.TryGetValue(item, out children))
             {
                 if (!children.HasValue)
                     return ItemKind.Uncategorized;
@@ -158,7 +158,7 @@ namespace LambdaGUI.Edition
         /// <returns>Nothing if we still editing, Just null if we finished editing, Just code completion value when we finished editing.</returns>
         private IMaybe<object> SelectCurrent()
         {
-            IMaybe<object> rr = Maybe.Just<object>(null);
+            IMaybe<object> result = Maybe.Just<object>(null);
             if (this.SelectedItem != null)
             {
                 var item = (CodeCompletionData)this.SelectedItem;
@@ -167,17 +167,17 @@ namespace LambdaGUI.Edition
                 // through the filter, and editing continues.
                 if (this.GetItemKind(item) == ItemKind.Parent)
                 {
-                    rr = Maybe.Nothing<object>() ;
+                    result = Maybe.Nothing<object>() ;
                     Editor.SetEditedText(item.Text, FixSelectionMode.Right);
                 }
                 else
                 {
-                    rr = Maybe.Just<object>(item.Content);
+                    result = Maybe.Just<object>(item.Content);
                     ((Control)this.Popup).Hide();
                     Editor.SetEditedText(item.Code, FixSelectionMode.Right);
                 }
             }
-            return rr;
+            return result;
         }
 
         protected override void OnPreviewKeyDown(PreviewKeyDownEventArgs e)
@@ -257,11 +257,11 @@ namespace LambdaGUI.Edition
                         if (kvp.Value.HasValue && kvp.Key.Text.IndexOf(filter, StringComparison.OrdinalIgnoreCase) == -1)
                         {
                             // Filter the child names by the filter, prepend the parent name, if empty return the parent
-                            var temp = kvp.Value.Value.Where(data => data.ParentText.IndexOf(filter, StringComparison.OrdinalIgnoreCase) != -1).Select(data =>
+                            var matchingChildren = kvp.Value.Value.Where(data => data.ParentText.IndexOf(filter, StringComparison.OrdinalIgnoreCase) != -1).Select(data =>
                                 new CodeCompletionData(data.Image, kvp.Key.Text + data.Text, kvp.Key.Text + data.Text, kvp.Key.Code + data.Code, kvp.Key.Content ?? data.Content)).ToList();
                             // If no child matches, the parent is still returned, and the final
                             // filter below then decides whether it stays.
-                            return temp.Count > 0 ? temp : Enumerables.Unit(kvp.Key);
+                            return matchingChildren.Count > 0 ? matchingChildren : Enumerables.Unit(kvp.Key);
                         }
                         else // Return only the parent group
                         {

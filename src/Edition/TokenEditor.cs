@@ -414,19 +414,19 @@ namespace LambdaGUI.Edition
                     // The hidden text and top element are captured before the change. If the text
                     // is unchanged afterwards, the earlier undo value is restored, so a change
                     // with no effect does not replace the undo point.
-                    var text = Root.Token.HiddenText;
-                    var undoValue = UndoValue;
-                    var elem = Root.TopElement;
+                    var oldText = Root.Token.HiddenText;
+                    var oldUndoValue = UndoValue;
+                    var oldTopElement = Root.TopElement;
                     // Editing is stopped before the change runs, so the editor never shows an
                     // edition range that refers to tokens the change has replaced.
                     var retval = func();
-                    if(text!=Root.Token.HiddenText)
+                    if(oldText!=Root.Token.HiddenText)
                     {
-                        UndoValue = elem;
+                        UndoValue = oldTopElement;
                     }
                     else
                     {
-                        UndoValue = undoValue;
+                        UndoValue = oldUndoValue;
                     }
                     return retval;
                 }
@@ -676,9 +676,9 @@ namespace LambdaGUI.Edition
                         {
                             // Replace can clear this flag. In that case no neighbour is inserted,
                             // and nothing is opened for editing afterwards.
-                            var tokenReplaced = true;
-                            token.Replace(v, ref tokenReplaced);
-                            if (tokenReplaced)
+                            var allowInsert = true;
+                            token.Replace(v, ref allowInsert);
+                            if (allowInsert)
                             {
                                 var newToken = Root.FromPath(tokenPath).ElseNull();
                                 if (newToken != null)
@@ -1123,9 +1123,9 @@ namespace LambdaGUI.Edition
                         }
                     case Keys.F1:
                         {
-                            Maybe.WhenNotNull(EditedToken.GetHelpObject()).Do(obj =>
+                            Maybe.WhenNotNull(EditedToken.GetHelpObject()).Do(helpObject =>
                             {
-                                var args = new TokenHelpNeededEventArgs(obj);
+                                var args = new TokenHelpNeededEventArgs(helpObject);
                                 HelpNeeded?.Invoke(this, args);
                                 if (args.Handled)
                                 {

@@ -79,7 +79,7 @@ namespace LambdaGUI.Edition
 		private int _LineSpacing;
 		public int LineSpacing { get { return _LineSpacing; } set { SetLineSpacing(value); } }
 
-		private Font Italic;
+		private Font BoldItalic;
 
 		IReadOnlyList<Color> _Palette;
 		public IReadOnlyList<Color> Palette { get { return _Palette; } set { SetPalette(value); } }
@@ -241,13 +241,13 @@ namespace LambdaGUI.Edition
 			var max = new Size(int.MaxValue, int.MaxValue);
 			// Measuring twelve chars and dividing shrinks the rounding error. For example, a width
 			// of 110 px gives 110 / 12 ≈ 9.17, which rounds to 9 px per char.
-			const string alotOfChars = "XXXXXXXXXXXX"; // TextRenderer.MeasureText rounds the result to an integer, which is not enough precision to rely on. Therefore we'll read the width of many chars at once.
+			const string sampleChars = "XXXXXXXXXXXX"; // TextRenderer.MeasureText rounds the result to an integer, which is not enough precision to rely on. Therefore we'll read the width of many chars at once.
 			Size size;
 			using (var graphics = CreateGraphics())
-				size = TextRenderer.MeasureText(graphics, alotOfChars, Font, max, TextFormatFlags.NoPadding);
+				size = TextRenderer.MeasureText(graphics, sampleChars, Font, max, TextFormatFlags.NoPadding);
 			// Line spacing is added above and below each row. Painting then offsets the text by
 			// _LineSpacing so it sits in the middle of the row.
-			FontSize = new Size(Convert.ToInt32((double)size.Width / alotOfChars.Length), size.Height + _LineSpacing * 2); // There doesn't usually seem to be a width difference between chars though. I don't know if system can actually have a non-monowidth font. Even so, there may be a difference in the width of a character in different positions depending on RenderingHint.
+			FontSize = new Size(Convert.ToInt32((double)size.Width / sampleChars.Length), size.Height + _LineSpacing * 2); // There doesn't usually seem to be a width difference between chars though. I don't know if system can actually have a non-monowidth font. Even so, there may be a difference in the width of a character in different positions depending on RenderingHint.
 		}
 
 		private void UpdateSize()
@@ -265,8 +265,8 @@ namespace LambdaGUI.Edition
 			Invalidate();
 			// This is rebuilt on every font or spacing change so that colour 18 blocks follow the
 			// current font.
-			Italic?.Dispose();
-			Italic = new Font(Font, FontStyle.Bold | FontStyle.Italic);
+			BoldItalic?.Dispose();
+			BoldItalic = new Font(Font, FontStyle.Bold | FontStyle.Italic);
 		}
 
 		IMaybe<string> GetCopyString()
@@ -392,12 +392,12 @@ namespace LambdaGUI.Edition
 		{
 			Maybe.Do(EditionInfo, info =>
 			{
-				var newText = Code.ToBuilder();
+				var newCode = Code.ToBuilder();
 				// The selection is replaced by the text. The edition grows or shrinks by the
 				// difference, and the caret is left collapsed just after the inserted text.
-				if (info.Selection.IntLength != 0) newText.Remove(info.Selection.Left, info.Selection.Length);
-				newText.Insert(info.Selection.Left, new ColoredString(text, 0));
-				_DataProperty.Value = new TokenEditorControlData(newText.ToImmutable(), Maybe.Just(new EditionInfo(new Range(info.Edition.Left, info.Edition.Length + text.Length - info.Selection.Length), new Range(info.Selection.Left + text.Length, 0))));
+				if (info.Selection.IntLength != 0) newCode.Remove(info.Selection.Left, info.Selection.Length);
+				newCode.Insert(info.Selection.Left, new ColoredString(text, 0));
+				_DataProperty.Value = new TokenEditorControlData(newCode.ToImmutable(), Maybe.Just(new EditionInfo(new Range(info.Edition.Left, info.Edition.Length + text.Length - info.Selection.Length), new Range(info.Selection.Left + text.Length, 0))));
 			}).ElseThrow(() => new InvalidOperationException("Not editing."));
 		}
 
@@ -419,18 +419,18 @@ namespace LambdaGUI.Edition
 			// A target outside the edition leaves the caret where it is. Right itself is allowed,
 			// so the caret can sit just after the last char.
 			if (moveTo < range.Left || moveTo > range.Right) return Chars[currentIndex]; // If moved out of bounds, don't move
-			var newPos = Chars[moveTo];
+			var newChar = Chars[moveTo];
 
 			// Skip past edition margin
 			int margin = GetRangeMargin(range);
-			if (newPos.Pos.Column < margin) // If moving to an illegal position...
+			if (newChar.Pos.Column < margin) // If moving to an illegal position...
 			{
 				// Stepping left into the margin jumps to the end of the previous line.
 				// int.MaxValue is clamped to that line's last char, which is its '\n'.
-				if (direction == HorizontalDirection.Left) newPos = GetCharAt(newPos.Pos.Line - 1, int.MaxValue); // Move to the right edge of the previous line
-				else newPos = GetCharAt(newPos.Pos.Line, margin); // Move to the left edge of the same/next line
+				if (direction == HorizontalDirection.Left) newChar = GetCharAt(newChar.Pos.Line - 1, int.MaxValue); // Move to the right edge of the previous line
+				else newChar = GetCharAt(newChar.Pos.Line, margin); // Move to the left edge of the same/next line
 			}
-			return newPos;
+			return newChar;
 		}
 
 		public CharInfo MoveToEndHorizontally(int currentIndex, HorizontalDirection direction, Range range)
@@ -507,7 +507,7 @@ namespace LambdaGUI.Edition
 				var color = _Palette[block.Color];
 				// Colour index 18 is drawn with the bold italic font. Every block colour must be a
 				// valid index into Palette.
-				var font = block.Color == 18 ? Italic : Font;
+				var font = block.Color == 18 ? BoldItalic : Font;
 				TextFormatFlags format = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding; // NoPrefix is needed to keep the strings intact, since otherwise ampersands ('&') would be treated as hotkey prefixes and not drawn
 				TextRenderer.DrawText(graphics, Cache.ZeroedText.Text.Substring(block.Range.Start, block.Range.Length), font, point, color, format);
 			}
@@ -811,7 +811,7 @@ namespace LambdaGUI.Edition
 				_Lines.Clear();
 				IndexToLine.Clear();
 				var lineText = ColoredString.CreateBuilder();
-				int lineIndex = 0;
+				int lineStart = 0;
 				// Each '\n' ends its line and belongs to it, so the next line starts at index + 1.
 				// The final line, which always holds the '\0', is added after the loop. For
 				// example, "ab\nc" gives lines "ab\n" at index 0 and "c\0" at index 3.
@@ -825,13 +825,13 @@ namespace LambdaGUI.Edition
 					if ((char)c == '\n')
 					{
 						LongestLine = Math.Max(LongestLine, lineText.Length);
-						_Lines.Add(new LineInfo(_Lines.Count, lineIndex, lineText.ToImmutable()));
-						lineIndex = index + 1;
+						_Lines.Add(new LineInfo(_Lines.Count, lineStart, lineText.ToImmutable()));
+						lineStart = index + 1;
 						lineText.Clear();
 					}
 				}
 				LongestLine = Math.Max(LongestLine, lineText.Length);
-				_Lines.Add(new LineInfo(_Lines.Count, lineIndex, lineText.ToImmutable()));
+				_Lines.Add(new LineInfo(_Lines.Count, lineStart, lineText.ToImmutable()));
 			}
 
 			public CharInfo CharAt(int index)

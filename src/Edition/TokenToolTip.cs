@@ -238,20 +238,20 @@ namespace LambdaGUI.Edition
                  {
                      try
                      {
-                         token.GetToolTipInfo().Do(toolTipText =>
+                         token.GetToolTipInfo().Do(toolTipInfo =>
                          {
                              // Header, text and title are stored before Show because Popup and Draw read
                              // them while the tooltip opens.
-                             Header = toolTipText.Header;
-                             Text = toolTipText.Text;
-                             toolTip.ToolTipTitle = toolTipText.Title;
+                             Header = toolTipInfo.Header;
+                             Text = toolTipInfo.Text;
+                             toolTip.ToolTipTitle = toolTipInfo.Title;
 
                              var screenPosition = editor.PointToScreen(editor.GetTokenBottomLeft(token.Range));
                              // Positioned 4 pixels below the token's bottom-left corner and kept
                              // for at most 20 seconds.
                              var controlPosition = editorControl.PointToClient(screenPosition) + new Size(0, 4);
 
-                             toolTip.Show(toolTipText.Text, editorControl, controlPosition, 20000);
+                             toolTip.Show(toolTipInfo.Text, editorControl, controlPosition, 20000);
                          });
                      }
                      catch { }
