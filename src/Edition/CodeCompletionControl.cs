@@ -63,7 +63,7 @@ namespace LambdaGUI.Edition
 			// ignored.
 			if (this.Visible && editedText != null)
 			{
-				listBox.FilterItems((string)editedText);
+				listBox.FilterItems(editedText);
 			}
 		}
 

@@ -64,7 +64,7 @@ namespace LambdaGUI.Edition
         {
             if (str == null || Items == null || Items.Count == 0)
             {
-                return -1;
+                return NoMatches;
             }
             bool match = false;
             int length = str.Length;
@@ -89,7 +89,7 @@ namespace LambdaGUI.Edition
                 // so each item is checked once in order.
                 index = (index + 1) % Items.Count;
             }
-            return -1;
+            return NoMatches;
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace LambdaGUI.Edition
         public int FindAnyString(string str)
         {
             int index = FindString(str, false, false);
-            if (index == -1)
+            if (index == NoMatches)
             {
                 return FindString(str, false, true);
             }
@@ -173,7 +173,7 @@ namespace LambdaGUI.Edition
                 else
                 {
                     result = Maybe.Just<object>(item.Content);
-                    ((Control)this.Popup).Hide();
+                    this.Popup.Hide();
                     Editor.SetEditedText(item.Code, FixSelectionMode.Right);
                 }
             }
@@ -182,7 +182,7 @@ namespace LambdaGUI.Edition
 
         protected override void OnPreviewKeyDown(PreviewKeyDownEventArgs e)
         {
-            if (((ToolStripDropDown)this.Popup).Visible && this.Editor != null)
+            if (this.Popup.Visible && this.Editor != null)
             {
                 // Lets the editor decide which keys the list receives as input while the popup is
                 // open.
@@ -204,7 +204,7 @@ namespace LambdaGUI.Edition
         {
             // Up and Down fall through to the list box so it can move the selection; every other
             // key is sent on to the editor.
-            if (((ToolStripDropDown)this.Popup).Visible && this.Editor != null && e.KeyCode != Keys.Up && e.KeyCode != Keys.Down)
+            if (this.Popup.Visible && this.Editor != null && e.KeyCode != Keys.Up && e.KeyCode != Keys.Down)
             {
                 IMaybe<object> finished = Maybe.Just<object>(null);
                 // Only Tab and Enter commit a selection; other keys go to the editor with a null

@@ -33,7 +33,7 @@ namespace LambdaGUI.Edition
       // passed; a gap equal to the limit still counts. With a 500 ms limit, presses at 1000 and
       // 1500 match, 1000 and 1501 do not.
       var isDoubleClick = LastMouseDown.Select(info =>
-        location == info.Location && !(Stopwatch.ElapsedMilliseconds - info.Time > DoubleClickTime)).Else(false);
+        location == info.Location && Stopwatch.ElapsedMilliseconds - info.Time <= DoubleClickTime).Else(false);
       if (isDoubleClick)
       {
         // Clearing makes a third quick press start a new pair rather than count again.

@@ -970,7 +970,7 @@ namespace LambdaGUI.Edition
                         {
                             // Back or Delete on an empty edition removes the whole token instead
                             // of deleting a character.
-                            if (string.IsNullOrEmpty((string)Editor.EditedText))
+                            if (string.IsNullOrEmpty(Editor.EditedText))
                             {
                                 RemoveToken(EditedToken);
                                 break;
@@ -980,7 +980,7 @@ namespace LambdaGUI.Edition
                         }
                     case Keys.Delete:
                         {
-                            if (string.IsNullOrEmpty((string)Editor.EditedText))
+                            if (string.IsNullOrEmpty(Editor.EditedText))
                             {
                                 RemoveToken(EditedToken);
                                 break;
@@ -1076,7 +1076,7 @@ namespace LambdaGUI.Edition
                                 // Ctrl+Left goes to the last word start before the caret. Matches
                                 // are offsets within the edited text, so the edition's left edge
                                 // is added back.
-                                var wordStarts = WordStartRegex.Matches((string)Editor.EditedText);
+                                var wordStarts = WordStartRegex.Matches(Editor.EditedText);
                                 Match last = null;
                                 foreach (Match word in wordStarts)
                                 {
@@ -1107,7 +1107,7 @@ namespace LambdaGUI.Edition
                                 // This searches the whole code from the caret to the edition end.
                                 // A word start right at the caret is skipped in favour of the next
                                 // one, and the edition end is used when there is none.
-                                var match = TokenEditor.WordStartRegex.Match((string)Editor.Code, info.Selection.End, info.Edition.End - info.Selection.End);
+                                var match = WordStartRegex.Match(Editor.Code, info.Selection.End, info.Edition.End - info.Selection.End);
                                 if (match != null)
                                 {
                                     var next = match.Success && match.Index == info.Selection.End ? match.NextMatch() : match;
@@ -1243,7 +1243,7 @@ namespace LambdaGUI.Edition
             });
 
             EditToken(tokenToEdit, HorizontalDirection.Right);
-            Editor.Type((string)editionText);
+            Editor.Type(editionText);
             Editor.Select(selectionInEdition);
         }
 

@@ -5,11 +5,10 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Text;
 using System.Windows.Forms;
+using LambdaGUI.LambdaTokens;
 using LambdaGUI.Utils;
 using Utilities;
 using WinForms.WindowsFuckupsWorkarounds;
-using ArgumentException = System.ArgumentException;
-using Math = System.Math;
 using Clipboard = WinForms.WindowsFuckupsWorkarounds.Clipboard;
 
 namespace LambdaGUI.Edition
@@ -54,7 +53,7 @@ namespace LambdaGUI.Edition
 		public int LongestLine { get { return Cache.LongestLine; } }
 
 		// Note: does not have row/column margin! Rows and columns are calculated without that margin (and it's hidden from edition).
-		public string HighlightedText { get { return (string)Highlight.Substring(Code); } }
+		public string HighlightedText { get { return Highlight.Substring(Code); } }
 
 		private readonly DisposableSet Disposables = new DisposableSet();
 
@@ -109,21 +108,21 @@ namespace LambdaGUI.Edition
 			// Setting Data to the value it already holds does nothing. The cache and the size are
 			// rebuilt only when the Code reference changes, and the caret blink is reset so the
 			// caret shows straight after any change.
-			_DataProperty = Property.FromValue(new TokenEditorControlData(ColoredString.Empty, Maybe.Nothing<EditionInfo>()), @set =>
+			_DataProperty = Property.FromValue(new TokenEditorControlData(ColoredString.Empty, Maybe.Nothing<EditionInfo>()), set =>
 			{
-				if (@set.DesiredValue == null) throw new ArgumentNullException("Data");
-				if (@set.CurrentValue != @set.DesiredValue)
+				if (set.DesiredValue == null) throw new ArgumentNullException("Data");
+				if (set.CurrentValue != set.DesiredValue)
 				{
-					@set.Set(@set.DesiredValue);
+					set.Set(set.DesiredValue);
 					// This compares the old value captured before Set with the new one. Checking
 					// the code after Set would always look equal and skip the cache update.
-					if (@set.CurrentValue.Code != @set.DesiredValue.Code)
+					if (set.CurrentValue.Code != set.DesiredValue.Code)
 					{
-						UpdateCache(@set.DesiredValue.Code);
+						UpdateCache(set.DesiredValue.Code);
 						UpdateSize();
 					}
 					CaretBlink = 0;
-					@set.Notify();
+					set.Notify();
 					Invalidate();
 				}
 			});
@@ -198,7 +197,7 @@ namespace LambdaGUI.Edition
 			if (_Palette != value)
 			{
 				if (value == null) throw new ArgumentNullException("Palette");
-				if (value.Count == 0) throw new System.ArgumentException("Palette length cannot be zero.");
+				if (value.Count == 0) throw new ArgumentException("Palette length cannot be zero.");
 				_Palette = value;
 			}
 		}
@@ -263,7 +262,7 @@ namespace LambdaGUI.Edition
 			UpdateFontSize();
 			UpdateSize();
 			Invalidate();
-			// This is rebuilt on every font or spacing change so that colour 18 blocks follow the
+			// This is rebuilt on every font or spacing change so that placeholder blocks follow the
 			// current font.
 			BoldItalic?.Dispose();
 			BoldItalic = new Font(Font, FontStyle.Bold | FontStyle.Italic);
@@ -505,9 +504,9 @@ namespace LambdaGUI.Edition
 				var charRect = GetCharRect(charInfo);
 				var point = new Point(charRect.Left, charRect.Top + _LineSpacing);
 				var color = _Palette[block.Color];
-				// Colour index 18 is drawn with the bold italic font. Every block colour must be a
+				// The placeholder colour is drawn with the bold italic font. Every block colour must be a
 				// valid index into Palette.
-				var font = block.Color == 18 ? BoldItalic : Font;
+				var font = block.Color == (byte)LambdaColor.Placeholder ? BoldItalic : Font;
 				TextFormatFlags format = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding; // NoPrefix is needed to keep the strings intact, since otherwise ampersands ('&') would be treated as hotkey prefixes and not drawn
 				TextRenderer.DrawText(graphics, Cache.ZeroedText.Text.Substring(block.Range.Start, block.Range.Length), font, point, color, format);
 			}
@@ -567,7 +566,7 @@ namespace LambdaGUI.Edition
 			var charRect = GetCharRect(ch);
 			// Newlines and the trailing '\0' have no glyph. They get a narrow box four carets wide
 			// unless they are alone on their line.
-			return Lines[ch.Pos.Line].Text.Length == 1 || CharHasWidth((char)ch.Char) ? charRect : new Rectangle(charRect.X, charRect.Y, SystemInformation.CaretWidth * 4, charRect.Height);
+			return Lines[ch.Pos.Line].Text.Length == 1 || CharHasWidth(ch.Char) ? charRect : new Rectangle(charRect.X, charRect.Y, SystemInformation.CaretWidth * 4, charRect.Height);
 		}
 		public Rectangle GetCharRect(CharPos pos)
 		{
@@ -631,11 +630,11 @@ namespace LambdaGUI.Edition
 			var ch = GetCharAt(point);
 			// A click past the end of a line falls back to the last real char before the newline,
 			// unless the line is empty.
-			if (!CharHasWidth((char)ch.Char) && ch.Pos.Column > 0) ch = Chars[ch.Index - 1];
+			if (!CharHasWidth(ch.Char) && ch.Pos.Column > 0) ch = Chars[ch.Index - 1];
 			var rect = GetCharRect(ch);
 			// A click on the right half of a char reports RightHalf, so AveragedIndex places the
 			// caret after that char.
-			bool isRightHalf = CharHasWidth((char)ch.Char) && point.X > rect.Left + rect.Width / 2;
+			bool isRightHalf = CharHasWidth(ch.Char) && point.X > rect.Left + rect.Width / 2;
 
 			return new SidedCharInfo(ch, isRightHalf);
 		}
@@ -806,7 +805,7 @@ namespace LambdaGUI.Edition
 				// Appending a trailing '\0' gives every text, even an empty one, at least one char
 				// and one line, so Chars[Edition.Right] and the caret position after the last real
 				// char always have a CharInfo to point at.
-				ZeroedText = text + new ColoredString('\0', (byte)0); // Zeroed
+				ZeroedText = text + new ColoredString('\0', 0); // Zeroed
 
 				_Lines.Clear();
 				IndexToLine.Clear();
@@ -822,7 +821,7 @@ namespace LambdaGUI.Edition
 					// IndexToLine is filled in step with ZeroedText, one entry per char, so CharAt
 					// can find a line without scanning.
 					IndexToLine.Add(_Lines.Count);
-					if ((char)c == '\n')
+					if (c == '\n')
 					{
 						LongestLine = Math.Max(LongestLine, lineText.Length);
 						_Lines.Add(new LineInfo(_Lines.Count, lineStart, lineText.ToImmutable()));
@@ -852,7 +851,7 @@ namespace LambdaGUI.Edition
 					var ch = ZeroedText[i];
 					yield return new CharInfo(i, ch, new CharPos(line, col));
 					col++;
-					if ((char)ch == '\n') { line++; col = 0; }
+					if (ch == '\n') { line++; col = 0; }
 				}
 			}
 		}
