@@ -17,11 +17,11 @@ namespace LambdaGUI.Forms
             Candidate = candidate;
         }
 
-        public override CodeCompletionItem IsApplication(IVariableTerm var)
+        public override CodeCompletionItem IsApplication(IVariableTerm function)
         {
             // SplitNames picks the one-name or two-name entry form depending on how the variable
             // name splits.
-            return LambdaTerm.SplitNames(var, single => TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Application, single, Candidate),
+            return function.SplitNames(single => TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Application, single, Candidate),
                                               (left, right) => TopElementEditor.Double(TopElementEditor.CodeCompletionImage.Application, left, right, Candidate));
         }
 
@@ -39,32 +39,32 @@ namespace LambdaGUI.Forms
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsDivide(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsDivide(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsEqual(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsEqual(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsExtract(IStructTerm str)
+        public override CodeCompletionItem IsExtract(IStructTerm structTerm)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsGreaterThan(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsGreaterThan(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsGreaterThanOrEqualTo(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsGreaterThanOrEqualTo(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsIf(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2, ILambdaTerm lambdaTerm3)
+        public override CodeCompletionItem IsIf(ILambdaTerm condition, ILambdaTerm then, ILambdaTerm otherwise)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
@@ -77,27 +77,27 @@ namespace LambdaGUI.Forms
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsLessThan(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsLessThan(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsLessThanOrEqualTo(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsLessThanOrEqualTo(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsModulus(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsModulus(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsNot(ILambdaTerm lambdaTerm)
+        public override CodeCompletionItem IsNot(ILambdaTerm operand)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsNotEqual(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsNotEqual(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
@@ -107,12 +107,12 @@ namespace LambdaGUI.Forms
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsReturn(ILambdaTerm lambdaTerm)
+        public override CodeCompletionItem IsReturn(ILambdaTerm operand)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }
 
-        public override CodeCompletionItem IsSubtract(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override CodeCompletionItem IsSubtract(ILambdaTerm left, ILambdaTerm right)
         {
             return TopElementEditor.Single(TopElementEditor.CodeCompletionImage.Code, Candidate.Label, Candidate);
         }

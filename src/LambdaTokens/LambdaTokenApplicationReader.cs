@@ -21,7 +21,7 @@ namespace LambdaGUI.LambdaTokens
         /// <summary>
         /// An application that matches none of the special forms is shown as a plain function call.
         /// </summary>
-        public override LambdaToken IsApplication(IVariableTerm var)
+        public override LambdaToken IsApplication(IVariableTerm function)
         {
             return new ApplicationToken(EnvPage, App);
         }
@@ -41,12 +41,12 @@ namespace LambdaGUI.LambdaTokens
             return new OrToken(EnvPage, App, array);
         }
 
-        public override LambdaToken IsDivide(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsDivide(ILambdaTerm left, ILambdaTerm right)
         {
             return new DivideToken(EnvPage, App);
         }
 
-        public override LambdaToken IsEqual(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsEqual(ILambdaTerm left, ILambdaTerm right)
         {
             return new EqualsToken(EnvPage, App);
         }
@@ -56,22 +56,22 @@ namespace LambdaGUI.LambdaTokens
         /// Extraction needs the struct term as well as the application, so it uses a factory
         /// instead of a constructor.
         /// </summary>
-        public override LambdaToken IsExtract(IStructTerm str)
+        public override LambdaToken IsExtract(IStructTerm structTerm)
         {
-            return StructToken.MakeExtract(EnvPage, str, App);
+            return StructToken.MakeExtract(EnvPage, structTerm, App);
         }
 
-        public override LambdaToken IsGreaterThan(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsGreaterThan(ILambdaTerm left, ILambdaTerm right)
         {
             return new GreaterThanToken(EnvPage, App);
         }
 
-        public override LambdaToken IsGreaterThanOrEqualTo(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsGreaterThanOrEqualTo(ILambdaTerm left, ILambdaTerm right)
         {
             return new GreaterThanOrEqualToken(EnvPage, App);
         }
 
-        public override LambdaToken IsIf(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2, ILambdaTerm lambdaTerm3)
+        public override LambdaToken IsIf(ILambdaTerm condition, ILambdaTerm then, ILambdaTerm otherwise)
         {
             return new IfToken(EnvPage, App);
         }
@@ -81,27 +81,27 @@ namespace LambdaGUI.LambdaTokens
             return new InvocationToken(EnvPage, App);
         }
 
-        public override LambdaToken IsLessThan(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsLessThan(ILambdaTerm left, ILambdaTerm right)
         {
             return new LessThanToken(EnvPage, App);
         }
 
-        public override LambdaToken IsLessThanOrEqualTo(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsLessThanOrEqualTo(ILambdaTerm left, ILambdaTerm right)
         {
             return new LessThanOrEqualToken(EnvPage, App);
         }
 
-        public override LambdaToken IsModulus(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsModulus(ILambdaTerm left, ILambdaTerm right)
         {
             return new ModToken(EnvPage, App);
         }
 
-        public override LambdaToken IsNot(ILambdaTerm lambdaTerm)
+        public override LambdaToken IsNot(ILambdaTerm operand)
         {
             return new NegationToken(EnvPage, App);
         }
 
-        public override LambdaToken IsNotEqual(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsNotEqual(ILambdaTerm left, ILambdaTerm right)
         {
             return new NotEqualsToken(EnvPage, App);
         }
@@ -111,12 +111,12 @@ namespace LambdaGUI.LambdaTokens
             return new MultToken(EnvPage, App, array);
         }
 
-        public override LambdaToken IsReturn(ILambdaTerm lambdaTerm)
+        public override LambdaToken IsReturn(ILambdaTerm operand)
         {
             return new ReturnToken(EnvPage, App);
         }
 
-        public override LambdaToken IsSubtract(ILambdaTerm lambdaTerm1, ILambdaTerm lambdaTerm2)
+        public override LambdaToken IsSubtract(ILambdaTerm left, ILambdaTerm right)
         {
             return new MinusToken(EnvPage, App);
         }

@@ -281,17 +281,17 @@ namespace TreeLanguage.Core
         public abstract T IsDisjunction(IArrayTerm array);
         public abstract T IsSum(IArrayTerm array);
         public abstract T IsProduct(IArrayTerm array);
-        public abstract T IsSubtract(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsDivide(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsModulus(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsEqual(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsNotEqual(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsLessThan(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsLessThanOrEqualTo(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsGreaterThan(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsGreaterThanOrEqualTo(ILambdaTerm a, ILambdaTerm b);
-        public abstract T IsNot(ILambdaTerm a);
-        public abstract T IsReturn(ILambdaTerm a);
+        public abstract T IsSubtract(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsDivide(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsModulus(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsEqual(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsNotEqual(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsLessThan(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsLessThanOrEqualTo(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsGreaterThan(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsGreaterThanOrEqualTo(ILambdaTerm left, ILambdaTerm right);
+        public abstract T IsNot(ILambdaTerm operand);
+        public abstract T IsReturn(ILambdaTerm operand);
         public abstract T IsExtract(IStructTerm structTerm);
         public abstract T IsIf(ILambdaTerm condition, ILambdaTerm then, ILambdaTerm otherwise);
     }
