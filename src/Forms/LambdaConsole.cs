@@ -57,7 +57,7 @@ namespace LambdaGUI.Forms
             protected override void Abort() => DoRead.Value = null;
         }
         
-        private readonly LambdaConsole.ConsoleReadAction ReadAction;
+        private readonly ConsoleReadAction ReadAction;
         
         private EnvironmentManager _CodeManager;
         public EnvironmentManager CodeManager
@@ -165,7 +165,7 @@ namespace LambdaGUI.Forms
                 // contains the given type.
                 if (text.Trim().StartsWith("^"))
                 {
-                    var type = TreeLanguage.Core.TypeChecking.GlobalType.Independize(
+                    var type = GlobalType.Independize(
                         TypeCompiler.CompileGlobal(text.Trim().Substring(1))
                     );
 
@@ -174,7 +174,7 @@ namespace LambdaGUI.Forms
                         var matches =
                             from kvp in context.Project.EnvManager.Environment.GlobalItems
                             where MultiVarMetaTypeComparer.TypeContains(
-                                TreeLanguage.Core.TypeChecking.GlobalType.Independize(kvp.Value.Type),
+                                GlobalType.Independize(kvp.Value.Type),
                                 type
                             )
                             select kvp;
@@ -182,7 +182,7 @@ namespace LambdaGUI.Forms
                         foreach (var match in matches)
                         {
                             this.codeConsole.AddLine(
-                                $"{match.Key} :: {TreeLanguage.Core.TypeChecking.GlobalType.Independize(match.Value.Type).ToString(Substitutions.Empty, false, false)}",
+                                $"{match.Key} :: {GlobalType.Independize(match.Value.Type).ToString(Substitutions.Empty, false, false)}",
                                 ResultColor
                             );
                         }

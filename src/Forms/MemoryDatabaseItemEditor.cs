@@ -52,7 +52,7 @@ namespace LambdaGUI.Forms
         {
             if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
             {
-                throw new System.InvalidOperationException("This constructor can only be used in design mode.");
+                throw new InvalidOperationException("This constructor can only be used in design mode.");
             }
         }
 

@@ -83,11 +83,11 @@ namespace LambdaGUI.Forms
             }
         }
         
-        private TreeLanguage.Core.EnvironmentManager.Page<ICodedTopElement> _EnvPage;
+        private Page<ICodedTopElement> _EnvPage;
         private readonly IProperty<IPropertySource<IImmutableSet<string>>> ExcludedNamespacesProperty;
         private CachedCodeCompletion CodeCompletionCache = null;
 
-        public TreeLanguage.Core.EnvironmentManager.Page<ICodedTopElement> EnvPage {
+        public Page<ICodedTopElement> EnvPage {
             get {
                 return _EnvPage;
             }
@@ -304,7 +304,7 @@ namespace LambdaGUI.Forms
             }
         }
 
-        private void SetEnvPage(TreeLanguage.Core.EnvironmentManager.Page<ICodedTopElement> value)
+        private void SetEnvPage(Page<ICodedTopElement> value)
         {
             if (!object.ReferenceEquals(_EnvPage, value))
             {
@@ -395,7 +395,7 @@ namespace LambdaGUI.Forms
         /// Each local key of the type scope becomes a variable term; global and local entries
         /// produce the same variable.
         /// </summary>
-        private static IEnumerable<IVariableTerm> GetPlaceholderKeys(ILambdaTermGenerator generator, IDoubleScope<IGlobalType, MetaType> typeScope)
+        private static IEnumerable<IVariableTerm> GetLocalVariables(ILambdaTermGenerator generator, IDoubleScope<IGlobalType, MetaType> typeScope)
         {
             return
                 typeScope.LocalKeys().Select(key =>
@@ -424,15 +424,15 @@ namespace LambdaGUI.Forms
             {
                 if (token is LambdaToken lToken)
                 {
-                    if (lToken.Element is ILambdaTerm leftTerm)
+                    if (lToken.Element is ILambdaTerm tokenTerm)
                     {
                         ITypeEnvironment env;
-                        IPlaceholderTerm term;
+                        IPlaceholderTerm placeholder;
 
                         // A placeholder can be completed directly in the current environment.
-                        if (leftTerm is IPlaceholderTerm p)
+                        if (tokenTerm is IPlaceholderTerm p)
                         {
-                            (env, term) = (envManager.Environment, p);
+                            (env, placeholder) = (envManager.Environment, p);
                         }
                         else
                         {
@@ -440,16 +440,16 @@ namespace LambdaGUI.Forms
                             // unconstrained clone, so candidates are those that fit its position
                             // rather than its current content; the original environment is left
                             // unchanged.
-                            term = InternalTermSource.Generator.Term.CreatePlaceholder();
+                            placeholder = InternalTermSource.Generator.Term.CreatePlaceholder();
 
-                            var envM = envManager.CloneUnconstrained(InternalTermSource.Instance);
-                            envM.ReplaceCodedElement(lToken.Root.TopElement, leftTerm, term);
-                            env = envM.Environment;
+                            var unconstrainedEnvManager = envManager.CloneUnconstrained(InternalTermSource.Instance);
+                            unconstrainedEnvManager.ReplaceCodedElement(lToken.Root.TopElement, tokenTerm, placeholder);
+                            env = unconstrainedEnvManager.Environment;
                         }
 
                         // The type information of the placeholder drives which candidates are
                         // offered.
-                        var termInfo = env.ExtraInfo.GetTermInfo(term);
+                        var termInfo = env.ExtraInfo.GetTermInfo(placeholder);
                         
                         return
                             Intellisense
@@ -459,7 +459,7 @@ namespace LambdaGUI.Forms
                                     termInfo,
                                     CandidateType.AnyPlaceholder |
                                         CandidateType.GlobalMetaScope,
-                                    GetPlaceholderKeys,
+                                    GetLocalVariables,
                                     excludedNamespaces)
                                 .Select(
                                     candidate =>
