@@ -72,7 +72,7 @@ namespace LambdaGUI.Lambda
 		/// </summary>
 		private static IStackAction<ILambdaAction<LambdaVoid>> EnvironmentEdit(IConsoleContext context, string rawName)
 		{
-			EnvironmentManager codeManager = context.Project.EnvManager;
+			EnvironmentManager envManager = context.Project.EnvManager;
 			ITopElementEditor editor = context.Editor;
 
 			return LambdaAction.Complete(() =>
@@ -81,7 +81,7 @@ namespace LambdaGUI.Lambda
 						// Opening the editor must happen on the interface thread; if no element
 						// has that name, nothing is opened and the command still succeeds.
 						context.Editor.SyncContext.InvokeIfRequired(() =>
-							FindTopElement(codeManager, name)
+							FindTopElement(envManager, name)
 								.Do(topElement => editor.Edit(topElement)));
 
 						return LambdaStackMonad.Void;
@@ -107,7 +107,6 @@ namespace LambdaGUI.Lambda
 			IUniversalDatabase<DatabaseElement> database = context.Project.Database;
 
 			IConverter converter = context.Converter;
-			EnvironmentManager codeManager = context.Project.EnvManager;
 
 			return LambdaAction.Complete(() =>
 				   ParseGlobalName(rawName).Continue(name =>
@@ -168,12 +167,12 @@ namespace LambdaGUI.Lambda
 
 		private static IStackAction<ILambdaAction<BooleanValue>> EnvironmentContains(IConsoleContext context, string rawName)
 		{
-			EnvironmentManager codeManager = context.Project.EnvManager;
+			EnvironmentManager envManager = context.Project.EnvManager;
 
 			return LambdaAction.Complete(() =>
 				ParseGlobalName(rawName).Continue(name =>
 				{
-					return context.Editor.SyncContext.InvokeIfRequired(() => codeManager.Environment.GetGlobalTypes().ContainsKey(name).Complete());
+					return context.Editor.SyncContext.InvokeIfRequired(() => envManager.Environment.GetGlobalTypes().ContainsKey(name).Complete());
 				}));
 		}
 
@@ -191,8 +190,6 @@ namespace LambdaGUI.Lambda
 		private static IStackAction<ILambdaAction<BooleanValue>> DatabaseRemove(IConsoleContext context, string rawName)
 		{
 			IUniversalDatabase<DatabaseElement> database = context.Project.Database;
-
-			EnvironmentManager codeManager = context.Project.EnvManager;
 
 			return LambdaAction.Complete(() =>
 				   ParseGlobalName(rawName).Continue(name =>
@@ -241,7 +238,7 @@ namespace LambdaGUI.Lambda
 						{
 							// Only the first assignment with the name is removed; any later
 							// duplicates stay in place.
-							var assignment = context.Project.Assignments.Cast<IAssignmentElement>().FirstOrDefault(ass => ass.Name.Equals(name));
+							var assignment = context.Project.Assignments.Cast<IAssignmentElement>().FirstOrDefault(element => element.Name.Equals(name));
 
 							if (assignment != null)
 								context.Project.Assignments.Remove(assignment);
@@ -272,7 +269,7 @@ namespace LambdaGUI.Lambda
 			return LambdaAction.Complete(() =>
 				ParseGlobalName(rawName).Continue(name =>
 				{	
-						return context.Editor.SyncContext.InvokeIfRequired(() => context.Project.Assignments.Cast<IAssignmentElement>().Any(ass => ass.Name.Equals(name)).Complete());
+						return context.Editor.SyncContext.InvokeIfRequired(() => context.Project.Assignments.Cast<IAssignmentElement>().Any(element => element.Name.Equals(name)).Complete());
 				}));
 		}
 

@@ -38,8 +38,8 @@ namespace LambdaGUI.Lambda
             Logger = logger;
             // Project and Editor are required, while logger and converter may be null;
             // TypedContext needs Converter to be set.
-            Project = project ?? throw new InvalidOperationException($"LambdaProject cannot be null.");
-            Editor = editor ?? throw new InvalidOperationException($"TopElementEditor cannot be null.");
+            Project = project ?? throw new InvalidOperationException("LambdaProject cannot be null.");
+            Editor = editor ?? throw new InvalidOperationException("TopElementEditor cannot be null.");
             Converter = converter;
         }
 
@@ -92,19 +92,19 @@ namespace LambdaGUI.Lambda
 
         public IStackAction<string> ConvertToString(IStackAction<ILambdaValue> thunk, Func<StringWriter, UniversalType, IUniversalDataWriter> getWriter)
         {
-            StringWriter str = new StringWriter();
+            StringWriter buffer = new StringWriter();
             // UniversalType is read once here, and the writer keeps that snapshot for the whole
             // conversion.
-            IUniversalDataWriter writer = getWriter(str, UniversalType);
+            IUniversalDataWriter writer = getWriter(buffer, UniversalType);
 
             // Returns the same deferred action, so nothing is written until it runs, and the
             // writer and buffer are disposed in Finally whether it succeeds or fails.
             return ConvertToUniversalValue(thunk, writer)
-                .Select(_ => str.ToString())
+                .Select(_ => buffer.ToString())
                 .Finally(() =>
                 {
                     writer.Dispose();
-                    str.Dispose();
+                    buffer.Dispose();
                 });
         }
 
@@ -117,8 +117,7 @@ namespace LambdaGUI.Lambda
         {
             // The reader is built against the same UniversalType the writer used, so JSON from
             // ConvertToJSON reads back as the same MetaType.
-            JSONDataReader r = new JSONDataReader(json, UniversalType);
-            return Context.Converter.ConvertValue(Substitutions.Empty, MetaType, r);
+            return Context.Converter.ConvertValue(Substitutions.Empty, MetaType, new JSONDataReader(json, UniversalType));
         }
 
         /// <summary>

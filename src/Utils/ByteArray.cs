@@ -44,10 +44,10 @@ namespace LambdaGUI.Utils
         /// Fills through InitblkMemoryHelper; a negative length throws from the array allocation
         /// before any fill.
         /// </summary>
-        private static byte[] BytesRepeated(byte color, int length)
+        private static byte[] BytesRepeated(byte value, int length)
         {
             var array = new byte[length];
-            MemoryHelper.Memset(array, 0, length, color);
+            MemoryHelper.Memset(array, 0, length, value);
             return array;
         }
 
@@ -161,21 +161,21 @@ namespace LambdaGUI.Utils
         public override bool Equals(object obj) => Equals(obj as ByteArray);
 
         /// <summary>
-        /// Mixes length and every byte: for Data {1, 2}, start is 3, then 3*257^2 is xored with
-        /// byte 1 last, so equal contents always give equal hashes.
+        /// Mixes length and every byte from the last to the first: for Data {1, 2}, the hash is 3,
+        /// then (3*257 ^ 2)*257 ^ 1, so equal contents always give equal hashes.
         /// </summary>
         public override int GetHashCode()
         {
-            var hash = Data.Length;
+            var index = Data.Length;
 
-            var start = hash + 1;
-            while (--hash >= 0)
+            var hash = index + 1;
+            while (--index >= 0)
             {
-                start *= 257;
-                start ^= Data[hash];
+                hash *= 257;
+                hash ^= Data[index];
             }
 
-            return start;
+            return hash;
         }
 
         public static bool operator ==(ByteArray a, ByteArray b)

@@ -58,7 +58,7 @@ namespace LambdaGUI.Utils
         private void SetCollection(IObservableSet<object> collection, IEditorContainer editorContainer)
         {
             if (!Collections.ContainsKey(collection))
-                collection.SetChanged += Elements_CollectionChanged;
+                collection.SetChanged += Collection_SetChanged;
             Collections[collection] = editorContainer;
         }
 
@@ -66,7 +66,7 @@ namespace LambdaGUI.Utils
         {
             // Unlike the indexer, adding a known collection throws instead of replacing.
             if (Collections.ContainsKey(collection)) throw new ArgumentException("Collection already exists.");
-            collection.SetChanged += Elements_CollectionChanged;
+            collection.SetChanged += Collection_SetChanged;
             Collections[collection] = editorContainer;
         }
 
@@ -74,17 +74,17 @@ namespace LambdaGUI.Utils
 
         public bool Remove(IObservableSet<object> collection)
         {
-            var res = Collections.Remove(collection);
-            if (res)
+            var removed = Collections.Remove(collection);
+            if (removed)
             {
                 // Closes editors for all items still in the collection before unsubscribing.
                 foreach (var item in collection)
                 {
                     RemoveItem(item);
                 }
-                collection.SetChanged -= Elements_CollectionChanged;
+                collection.SetChanged -= Collection_SetChanged;
             }
-            return res;
+            return removed;
         }
 
         private void RemoveEditor(IEditorForm editor)
@@ -128,7 +128,7 @@ namespace LambdaGUI.Utils
 
         #region Event handling
 
-        private void Elements_CollectionChanged(object sender, ISetChangedEventArgs e)
+        private void Collection_SetChanged(object sender, ISetChangedEventArgs e)
         {
             foreach (var change in e.Changes)
             {

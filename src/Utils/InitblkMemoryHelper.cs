@@ -41,7 +41,7 @@ namespace LambdaGUI.Utils
             return (MemorySetter)method.CreateDelegate(typeof(MemorySetter));
         }
 
-        private delegate void MemorySetter(IntPtr array, byte value, int count);
+        private delegate void MemorySetter(IntPtr address, byte value, int count);
 
         public void Memset(byte[] array, int start, int count, byte value)
         {
