@@ -161,7 +161,7 @@ namespace LambdaGUI.Dummy
                                             int textIndex, int childIndex, int listIndex)
         {
             _Root = root;
-            _Parent = parent.Leave(token => token, _ => (Token)null);
+            _Parent = parent.Leave(token => token, _ => null);
             Tabs = tabs;
             _ChildIndex = childIndex;
         }

@@ -19,12 +19,12 @@ namespace LambdaGUI.Lambda
     /// </summary>
     public bool CanPlay(object owner) => Controls == TreeLanguage.Utils.TaskControls.AllowRestore || Owner == owner && Controls.HasFlag(TreeLanguage.Utils.TaskControls.AllowDebug);
     /// <summary>
-    /// Since &amp;&amp; binds tighter than |, the AllowPause check is applied outside the owner
-    /// test.
+    /// Since | binds tighter than &amp;&amp;, the owner test applies to both the debug and the pause
+    /// permission.
     /// </summary>
     public bool CanPlayOrPause(object owner) => Controls == TreeLanguage.Utils.TaskControls.AllowRestore || Owner == owner && Controls.HasFlag(TreeLanguage.Utils.TaskControls.AllowDebug) | Controls.HasFlag(TreeLanguage.Utils.TaskControls.AllowPause);
     /// <summary>
-    /// Since &amp;&amp; binds tighter than |, AllowPause alone yields true regardless of owner.
+    /// Since | binds tighter than &amp;&amp;, only the owner may resume or pause.
     /// </summary>
     public bool CanResumeOrPause(object owner) => Owner == owner && Controls.HasFlag(TreeLanguage.Utils.TaskControls.AllowDebug) | Controls.HasFlag(TreeLanguage.Utils.TaskControls.AllowPause);
     public bool CanStop(object owner) => owner == Owner && Controls.HasFlag(TreeLanguage.Utils.TaskControls.AllowStop);

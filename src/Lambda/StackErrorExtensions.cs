@@ -17,7 +17,7 @@ namespace LambdaGUI.Lambda
     {
       var termCodes = stackError.Stack.SelectMany(item =>
         {
-          if (item.SourcePrecedence() >= 2 && item.Source is TermLambdaSource srcTerm)
+          if (item.SourcePrecedence() >= UserTermSource.PRECEDENCE && item.Source is TermLambdaSource srcTerm)
             return new[] { srcTerm.Term.Label };
           return Enumerable.Empty<string>();
         }).ToList();

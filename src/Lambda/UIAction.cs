@@ -28,7 +28,7 @@ namespace LambdaGUI.Lambda
     public static IStackAction<ILambdaAction<T>> CompleteDelayed<T>(ISyncContext syncContext, Action<Action<T>> run)
       where T : ILambdaValue
     {
-      return CompleteDelayed(syncContext, Utilities.Continuation.Try(run));
+      return CompleteDelayed(syncContext, Continuation.Try(run));
     }
 
     /// <summary>
@@ -36,7 +36,7 @@ namespace LambdaGUI.Lambda
     /// </summary>
     public static IStackAction<ILambdaAction<LambdaVoid>> CompleteDelayed(ISyncContext syncContext, Action<Action> run)
     {
-      return CompleteDelayed(syncContext, Utilities.Continuation.Try(run, LambdaVoid.Value));
+      return CompleteDelayed(syncContext, Continuation.Try(run, LambdaVoid.Value));
     }
 
     /// <summary>

@@ -75,18 +75,18 @@ namespace LambdaGUI.Utils
             if (_EnvironmentManager != value)
             {
                 if (_EnvironmentManager != null)
-                    _EnvironmentManager.SetChanged -= _EnvironmentManager_CollectionChanged;
+                    _EnvironmentManager.SetChanged -= EnvironmentManager_SetChanged;
 
                 _EnvironmentManager = value;
 
                 if (_EnvironmentManager != null)
-                    _EnvironmentManager.SetChanged += _EnvironmentManager_CollectionChanged;
+                    _EnvironmentManager.SetChanged += EnvironmentManager_SetChanged;
 
                 UpdateCodeEnvironment();
             }
         }
 
-        private void _EnvironmentManager_CollectionChanged(object sender, ISetChangedEventArgs e)
+        private void EnvironmentManager_SetChanged(object sender, ISetChangedEventArgs e)
             => UpdateCodeEnvironment();
 
         private void UpdateCodeEnvironment()
@@ -187,8 +187,8 @@ namespace LambdaGUI.Utils
                                             ListBox.Location =
                                                 location
                                                 + new Size(
-                                                    +RichTextBox.Left + RichTextBox.Margin.Left,
-                                                    +RichTextBox.Font.Height + RichTextBox.Top + RichTextBox.Margin.Top);
+                                                    RichTextBox.Left + RichTextBox.Margin.Left,
+                                                    RichTextBox.Font.Height + RichTextBox.Top + RichTextBox.Margin.Top);
                                             ToolTip.Active = true;
                                             ListBox.Visible = true;
                                             UpdateTooltip();
@@ -210,18 +210,18 @@ namespace LambdaGUI.Utils
                 .WhenNotNull()
                 .If(term => term.Token.Type == TokenType.FuncArgs)
                 .And(term => term.Parent.WhenNotNull())
-                .If(invoaction => invoaction.Token.Type == TokenType.FuncInvok)
+                .If(invocation => invocation.Token.Type == TokenType.FuncInvok)
                 .Select(invocation => invocation.Children(TokenType.FuncArgs)
                     .ToList())
                 .If(terms => terms.Count > 1)
                 .And(terms =>
                     terms[0].Nodes.WhenFirst()
-                        .If(@var => @var.Token.Type == TokenType.Var)
-                        .And(@var => @var.Nodes.WhenFirst())
+                        .If(varNode => varNode.Token.Type == TokenType.Var)
+                        .And(varNode => varNode.Nodes.WhenFirst())
                         .If(varName => varName.Token.Type is TokenType.Variable or TokenType.Operator)
                         .And(varName => codeEnvironment.TryGetValue(varName.FullText()))
                         .And(globalItem => globalItem.Type.Independize()
-                            .WhenFunction(TreeLanguage.Core.TypeChecking.Substitutions.Empty))
+                            .WhenFunction(Substitutions.Empty))
                         .And(function =>
                             Maybe.WhenInRange(terms.IndexOf(variableNameNode.Parent.Parent), 1, function.Parameters.Members.Count)
                                 .Do(index =>
@@ -308,7 +308,7 @@ namespace LambdaGUI.Utils
             // IndexFromPoint returns -1 for a click below the last item, so nothing is completed
             // then.
             var index = ListBox.IndexFromPoint(e.Location);
-            if (index != -1)
+            if (index != ListBox.NoMatches)
                 AutoComplete((INamedPair<LambdaEnvironment.GlobalItem>)ListBox.Items[index]);
         }
 

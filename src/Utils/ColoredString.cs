@@ -49,13 +49,12 @@ namespace LambdaGUI.Utils
                 Color = color;
                 Range = range;
             }
-            public override string ToString() => $"Color: {Color}, Range: {Range.ToString()}";
+            public override string ToString() => $"Color: {Color}, Range: {Range}";
         }
 
         private ColorBlock CreateColorBlock(int start, int end)
         {
-            var range = Range.StartToEnd(start, end);
-            return new ColorBlock(_Colors[start], range);
+            return new ColorBlock(_Colors[start], Range.StartToEnd(start, end));
         }
 
         /// <summary>
@@ -230,7 +229,7 @@ namespace LambdaGUI.Utils
         public static Builder CreateBuilder() => new Builder();
         #endregion
 
-        #region IEnumerale<ColoredChar> implementation, Equals and operators
+        #region IEnumerable<ColoredChar> implementation, Equals and operators
         public IEnumerator<ColoredChar> GetEnumerator()
         {
             for (var i = 0; i < Text.Length; i++)
