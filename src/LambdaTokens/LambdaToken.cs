@@ -104,12 +104,12 @@ namespace LambdaGUI.LambdaTokens
                 // Fallback when compiling fails: if this term's type is the built-in String, the
                 // raw text is kept as a string literal, so typing unquoted text into a string slot
                 // still works.
-                if (Element is ILambdaTerm trm)
+                if (Element is ILambdaTerm term)
                 {
                     // A term with no entry in TermInfos keeps the compile error.
-                    if (EnvPage.EnvManager.Environment.ExtraInfo.TermInfos.TryGetValue(trm, out var info) && info.IndependentType is NamedType nt)
+                    if (EnvPage.EnvManager.Environment.ExtraInfo.TermInfos.TryGetValue(term, out var info) && info.IndependentType is NamedType namedType)
                     {
-                        if (nt.Name == TL.BuiltInTypes.String.ToString())
+                        if (namedType.Name == TL.BuiltInTypes.String.ToString())
                         {
                             return ErrorMonad.Unit((ILambdaTerm)EnvPage.Generator.Term.CreateString(code));
                         }

@@ -15,20 +15,20 @@ namespace LambdaGUI.LambdaTokens
         /// SuggestOutput is true only when the block can be a monad and the term's type is a monad
         /// whose result member is neither Void nor, if it is not a named type, a type variable.
         /// </summary>
-        private readonly Lazy<bool> _CanHaveOutput;
-        public bool SuggestOutput { get { return _CanHaveOutput.Value; } }
+        private readonly Lazy<bool> _SuggestOutput;
+        public bool SuggestOutput { get { return _SuggestOutput.Value; } }
 
         public NoneDoBlockItemToken(EnvironmentManager.Page<ICodedTopElement> envPage, DoBlockTermToken doBlockToken, INoneDoBlockItem item)
             : base(envPage, doBlockToken, item)
         {
             SetChildren(TermToken);
-            _CanHaveOutput = new Lazy<bool>(() =>
+            _SuggestOutput = new Lazy<bool>(() =>
             {
                 if (!DoBlockToken.CanBeMonad)
                     return false;
 
                 return
-                    EnvPage.EnvManager.Environment.ExtraInfo.TermInfos[((ITermDoBlockItem)item).Term].IndependentType
+                    EnvPage.EnvManager.Environment.ExtraInfo.TermInfos[item.Term].IndependentType
                         .WhenMonadComposite(Substitutions.Empty, EnvPage.EnvManager.Environment)
                         .If<CompositeType>(comp => comp.Members[1] is NamedType named ? named.Name != BuiltInTypes.Void.ToString() : !(comp.Members[1] is TypeVariable))
                         .HasValue;
@@ -104,7 +104,7 @@ namespace LambdaGUI.LambdaTokens
         public void OutputResult()
         {
             var termInfo = EnvPage.EnvManager.Environment.ExtraInfo.TermInfos[Item.Term];
-            IDoBlockItem outputs = termInfo.Type
+            IDoBlockItem outputItem = termInfo.Type
                 .WhenMonadComposite(termInfo.Parent.Substitutions, EnvPage.EnvManager.Environment)
                 .And(monad => StructType.FromMetaType(termInfo.Parent.Substitutions, monad.Members[1]))
                 .Select(str =>
@@ -117,7 +117,7 @@ namespace LambdaGUI.LambdaTokens
                 })
                 .Else(() => EnvPage.Generator.Term.CreateSingleDoBlockItem(Item.Bind, Item.Term, TermGenerator.CreateParameter(EnvPage.Generator.Term), Item.Next.Or(() => TermGenerator.CreateBlankDoBlockItem(EnvPage.Generator.Term).Just())));
 
-            EnvPage.ReplaceCodedElement(Root.TopElement, Item, outputs);
+            EnvPage.ReplaceCodedElement(Root.TopElement, Item, outputItem);
         }
 
         public override void InsertAfterChild(LambdaToken child)

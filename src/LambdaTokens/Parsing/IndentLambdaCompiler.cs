@@ -13,15 +13,15 @@ namespace LambdaGUI.LambdaTokens.Parsing
 {
 	public static class IndentLambdaCompiler
 	{
-		static TreeLanguage.Parsing.CustomParser NodeTermParser
+		static CustomParser NodeTermParser
 		{
-			get { return new TreeLanguage.Parsing.CustomParser(TreeLanguage.Parsing.Parser.ParseNodeTerm); }
+			get { return new CustomParser(Parser.ParseNodeTerm); }
 		}
 		public static IndentLanguageParser LanguageParser
 		{
 			get { return new IndentLanguageParser(ParseNodeTerm, Keywords); }
 		}
-		static TreeLanguage.Parsing.ParseNodeEx ParseNodeTerm(string value)
+		static ParseNodeEx ParseNodeTerm(string value)
 		{
 			// Parses one term with the shared node-term parser and returns its first node; any
 			// reported parse error is thrown with the first message only.
@@ -37,8 +37,8 @@ namespace LambdaGUI.LambdaTokens.Parsing
 				var trimmedValue = value.Trim();
 				if (trimmedValue.Length > node.Token.Length)
 				{
-					var error = trimmedValue.Substring(node.Token.Length);
-					throw new Exception($"Invalid token '{error}'.");
+					var invalidText = trimmedValue.Substring(node.Token.Length);
+					throw new Exception($"Invalid token '{invalidText}'.");
 				}
 			}
 			return (ParseNodeEx)node;
@@ -115,12 +115,12 @@ namespace LambdaGUI.LambdaTokens.Parsing
 					case "function":
 					case "reader":
 						{
-							var parameterListNode = indentNode.NeedParseNode("parameter list").Child(TreeLanguage.Parsing.TokenType.SquareBrackets);
+							var parameterListNode = indentNode.NeedParseNode("parameter list").Child(TokenType.SquareBrackets);
 							if (parameterListNode == null)
 								throw new Exception("Expected parameter list.");
 							// The parameter list is either a braced group of parameters or a
 							// single bare parameter.
-							var parameters = (parameterListNode.Child(TreeLanguage.Parsing.TokenType.CurlyBrackets)?.Children(TokenType.ParameterElement) ?? new[] { parameterListNode.Child(TokenType.ParameterElement) })
+							var parameters = (parameterListNode.Child(TokenType.CurlyBrackets)?.Children(TokenType.ParameterElement) ?? new[] { parameterListNode.Child(TokenType.ParameterElement) })
 								.Select(arg => LambdaCompiler.CompileParameter(generator, arg, true)).ToCountable();
 							if (parameters.Count == 0)
 								throw new Exception("There must be at least one parameter.");
@@ -195,25 +195,25 @@ namespace LambdaGUI.LambdaTokens.Parsing
 			ParseNodeEx parameterNode = null;
 			// When the following node starts with the "as" keyword, its square-bracket part names
 			// the item's result; any other following node leaves the item unnamed.
-			var assignmentSyntax = outputNode?.ParseNode;
-			if (assignmentSyntax != null)
+			var outputSyntax = outputNode?.ParseNode;
+			if (outputSyntax != null)
 			{
-				var assignmentNode = assignmentSyntax.Nodes[0];
-				if (assignmentNode.Token.Type == TreeLanguage.Parsing.TokenType.Keywords && assignmentNode.FullText() == "as")
-					parameterNode = assignmentSyntax.Child(TokenType.SquareBrackets);
+				var keywordNode = outputSyntax.Nodes[0];
+				if (keywordNode.Token.Type == TokenType.Keywords && keywordNode.FullText() == "as")
+					parameterNode = outputSyntax.Child(TokenType.SquareBrackets);
 			}
 			if (itemNode.ParseNode != null)
 			{
 				// Region markers become standalone block items and never consume the following
 				// node, so they always report false.
-				if (itemNode.ParseNode.HasChild(TreeLanguage.Parsing.TokenType.RegionStart))
+				if (itemNode.ParseNode.HasChild(TokenType.RegionStart))
 				{
-					var dataString = itemNode.ParseNode.Child(TreeLanguage.Parsing.TokenType.Data)?.FullText?.Trim();
+					var dataString = itemNode.ParseNode.Child(TokenType.Data)?.FullText?.Trim();
 					if (string.IsNullOrWhiteSpace(dataString))
 						throw new Exception("Region start requires a data node.");
 					return (generator.Term.CreateRegionStart(dataString), false);
 				}
-				else if (itemNode.ParseNode.HasChild(TreeLanguage.Parsing.TokenType.RegionEnd))
+				else if (itemNode.ParseNode.HasChild(TokenType.RegionEnd))
 				{
 					return (generator.Term.CreateRegionEnd(), false);
 				}
@@ -265,9 +265,9 @@ namespace LambdaGUI.LambdaTokens.Parsing
 					case TokenType.Numeric:
 						// Literals are written with a dot, whatever the current culture.
 						return generator.Term.CreateNumber(double.Parse(parseNode.Token.Text, System.Globalization.CultureInfo.InvariantCulture));
-					case TreeLanguage.Parsing.TokenType.Keywords:
+					case TokenType.Keywords:
 						return CompileVariable(generator, indentNode);
-					case TreeLanguage.Parsing.TokenType.Operator:
+					case TokenType.Operator:
 						return CompileOperation(generator, indentNode);
 					case TokenType.PlaceholderName:
 					case TokenType.InlinePlaceholderName:
@@ -355,16 +355,16 @@ namespace LambdaGUI.LambdaTokens.Parsing
 		{
 			// Splits on '\n', drops '\r', and discards blank lines, so every remaining line is
 			// non-empty for ReadAssignment.
-			var removeRNs = code.Split('\n').Select(line => line.Replace("\r", "")).Where(line => !string.IsNullOrWhiteSpace(line)).ToList();
+			var lines = code.Split('\n').Select(line => line.Replace("\r", "")).Where(line => !string.IsNullOrWhiteSpace(line)).ToList();
 			var assignments = new List<IAssignmentElement>();
 			var index = 0;
-			while (index < removeRNs.Count)
+			while (index < lines.Count)
 			{
-				var (name, value) = ReadAssignment(removeRNs, ref index);
+				var (name, value) = ReadAssignment(lines, ref index);
 				// Each definition's body compiles as a block; an empty body throws "Code was
 				// empty.".
-				var valueNode = CompileDoBlockTerm(generator, value) as ILambdaTerm;
-				assignments.Add(generator.Top.CreateAssignment(name, valueNode));
+				var valueTerm = CompileDoBlockTerm(generator, value);
+				assignments.Add(generator.Top.CreateAssignment(name, valueTerm));
 			}
 			return assignments.AsCountable();
 		}

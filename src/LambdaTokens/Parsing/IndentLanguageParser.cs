@@ -44,17 +44,17 @@ namespace LambdaGUI.LambdaTokens.Parsing
             {
                 char ch = line[index];
 
-                if (IsWhitespace(ch) == false)
+                if (!IsWhitespace(ch))
                 {
                     // Only the first non-whitespace character is checked; a keyword later in the
                     // line has no effect.
-                    if (Keywords.Contains(ch) == false) 
+                    if (!Keywords.Contains(ch))
                         break;
                     
                     int next = index + 1;
 
                     for (; next < line.Length; next++)
-                        if (IsWhitespace(line[next]) == false) 
+                        if (!IsWhitespace(line[next]))
                             break;
                     
                     return (index, ch.ToString(), (next, line.Substring(next)));
@@ -73,7 +73,7 @@ namespace LambdaGUI.LambdaTokens.Parsing
         {
             var collection = new System.Collections.Generic.List<IndentNode>();
 
-            for (; index < lines.Count; )
+            while (index < lines.Count)
             {
                  var head = ReadLine(lines[index]);
 
@@ -86,15 +86,15 @@ namespace LambdaGUI.LambdaTokens.Parsing
                     // Lines deeper than the text after the keyword belong to that inline node; the
                     // remaining deeper lines become its siblings under an unlabelled node.
                     var children = ReadChildren(head.Item3.Value.tabs + 1, ref index, lines);
-                    var first0 = new IndentNode(Parser(head.Item3.Value.line), children.AsCountable());
+                    var inlineNode = new IndentNode(Parser(head.Item3.Value.line), children.AsCountable());
                     
-                    var children1 = ReadChildren(head.tabs + 1, ref index, lines);
+                    var siblings = ReadChildren(head.tabs + 1, ref index, lines);
                     
                     // The inline node is kept first so its position marks it as the keyword's
                     // content.
-                    children1.Insert(0, first0);
+                    siblings.Insert(0, inlineNode);
 
-                    collection.Add(new IndentNode(null, children1.AsCountable()));
+                    collection.Add(new IndentNode(null, siblings.AsCountable()));
                 }
                 else 
                 { 
@@ -119,7 +119,7 @@ namespace LambdaGUI.LambdaTokens.Parsing
 
                 while((line = reader.ReadLine()) != null)
                 {
-                    if (string.IsNullOrWhiteSpace(line) == false)
+                    if (!string.IsNullOrWhiteSpace(line))
                         collection.Add(line);
                 }
             }
