@@ -17,7 +17,7 @@ namespace LambdaGUI.LambdaTokens
   /// </summary>
   public sealed class AbstractionToken : LambdaTokenContainer, ICompositeOriginToken<ParameterToken>, IItemContainerToken<ParameterToken>
   {
-    private new IAbstractionTerm Abstraction => (IAbstractionTerm)Element;
+    private IAbstractionTerm Abstraction => (IAbstractionTerm)Element;
 
     ICompositeOriginElement ICompositeOriginToken<ParameterToken>.Origin => Abstraction;
 
@@ -30,15 +30,15 @@ namespace LambdaGUI.LambdaTokens
     public AbstractionToken(Page<ICodedTopElement> envPage, IAbstractionTerm term)
       : base(envPage, term)
     {
-      // The name and parenthesis are colored separately, using color indices 10 and 12.
-      ArgsOpeningToken = new KeywordToken(envPage, ColoredString.Concat(new ColoredString[] { (ColoredString)(LambdaTerm.GetAbstractionName(term), (byte)10), (ColoredString)(" (", (byte)12) }));
+      // The name and parenthesis are colored separately, as a keyword and as code.
+      ArgsOpeningToken = new KeywordToken(envPage, ColoredString.Concat(new ColoredString[] { (LambdaTerm.GetAbstractionName(term), (byte)LambdaColor.Keyword), (" (", (byte)LambdaColor.Code) }));
       ParameterTokens = Abstraction.Parameters.SelectEager(p => new ParameterToken(envPage, p));
       BodyToken = LambdaToken.Create(envPage, Abstraction.Body);
 
       SetChildren(Enumerables.Concat(new IEnumerable<Token>[] {
         Countable.Unit(ArgsOpeningToken),
-        ParameterTokens.Intercalate<Token>(() => new Token(" ", (byte)3)),
-        Countable.Units<Token>(new Token(")", (byte)12), new LineBreakToken(true, BodyToken)) }));
+        ParameterTokens.Intercalate<Token>(() => new Token(" ", LambdaColor.Text)),
+        Countable.Units<Token>(new Token(")", LambdaColor.Code), new LineBreakToken(true, BodyToken)) }));
     }
 
     public override TokenOptions GetChildOptions(LambdaToken child)

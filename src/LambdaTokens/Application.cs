@@ -32,8 +32,7 @@ namespace LambdaGUI.LambdaTokens
     public ApplicationWrapToken(Page<ICodedTopElement> envPage, IApplicationTerm application, string name, bool isOperator = false)
       : base(envPage, application)
     {
-      // Operators use color index 21, keywords index 10.
-      SetChildren(Countable.Unit(new Token(name, isOperator ? (byte)21 : (byte)10)).Concat(ArgumentTokens.SelectLazy(argToken => new LineBreakToken(true, argToken))));
+      SetChildren(Countable.Unit(new Token(name, isOperator ? LambdaColor.Operator : LambdaColor.Keyword)).Concat(ArgumentTokens.SelectLazy(argToken => new LineBreakToken(true, argToken))));
     }
   }
 

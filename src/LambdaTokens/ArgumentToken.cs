@@ -23,7 +23,7 @@ namespace LambdaGUI.LambdaTokens
     {
       Child = child;
       // The bullet is a separate token with no coded element, so it offers no editing of its own.
-      SetChildren(Countable.Units<Token>(new LambdaToken(envPage, (ICodedElement)null, new ColoredString("· " + new string(' ', 1), (byte)12)), new NestedToken(child)));
+      SetChildren(Countable.Units<Token>(new LambdaToken(envPage, null, new ColoredString("· " + new string(' ', 1), (byte)LambdaColor.Code)), new NestedToken(child)));
     }
 
     public override IMaybe<string> GetChildRole(LambdaToken child)

@@ -34,10 +34,8 @@ namespace LambdaGUI.LambdaTokens
         {
             this.NameToken = new AssignmentNameToken(envPage, this.Assignment.Name);
             this.ValueToken = LambdaToken.Create(envPage, this.Assignment.Value);
-            
-            var children = Countable.Units<Dummy.Token>(this.NameToken, new LineBreakToken(true, this.ValueToken));
 
-            this.SetChildren(children);
+            this.SetChildren(Countable.Units<Dummy.Token>(this.NameToken, new LineBreakToken(true, this.ValueToken)));
         }
         public override TokenOptions GetChildOptions(LambdaToken child)
         {

@@ -31,7 +31,7 @@ namespace LambdaGUI.LambdaTokens
         public static LambdaTheme Load(string path)
         {
             var serializer = new XmlSerializer(typeof(LambdaTheme));
-            using (var stream = System.IO.File.OpenRead(path))
+            using (var stream = File.OpenRead(path))
                 return (LambdaTheme)serializer.Deserialize(stream);
         }
 
@@ -39,7 +39,7 @@ namespace LambdaGUI.LambdaTokens
         {
             var serializer = new XmlSerializer(typeof(LambdaTheme));
             // Create truncates, so no bytes of a longer old file are left at the end.
-            using (var stream = System.IO.File.Create(path))
+            using (var stream = File.Create(path))
                 serializer.Serialize(stream, this);
         }
     }

@@ -59,10 +59,8 @@ namespace LambdaGUI.LambdaTokens
             // The keyword cannot be replaced; the request is ignored.
             if (ReferenceEquals(child, this.OpenBracketToken)) return;
             var index = this.ItemTokens.IndexOf(child);
-            var newValue = (ILambdaTerm)element;
-            
             // Only the single item is replaced, so the array term itself stays in place.
-            this.EnvPage.ReplaceCodedElement(this.Root.TopElement, this.Array.Items[index], newValue);
+            this.EnvPage.ReplaceCodedElement(this.Root.TopElement, this.Array.Items[index], (ILambdaTerm)element);
         }
         public override void InsertBeforeChild(LambdaToken child)
         {

@@ -114,8 +114,7 @@ namespace LambdaGUI.LambdaTokens
             if (child == OutputToken)
             {
                 // Make no-output item
-                var noOut = new NoneDoBlockItem(Item.Bind, Item.Term, Item.Next);
-                EnvPage.ReplaceCodedElement(Root.TopElement, Item, noOut);
+                EnvPage.ReplaceCodedElement(Root.TopElement, Item, new NoneDoBlockItem(Item.Bind, Item.Term, Item.Next));
             }
             else
             {

@@ -33,8 +33,7 @@ namespace LambdaGUI.LambdaTokens
                 return ErrorMonad.Unit(this.EnvPage.Generator.Term.CreateParameter());
             }
 
-            var fixedStr = ParameterElement.FixName(code.Trim());
-            return LambdaCompiler.TryCompileParameter(this.EnvPage.Generator, fixedStr);
+            return LambdaCompiler.TryCompileParameter(this.EnvPage.Generator, ParameterElement.FixName(code.Trim()));
         }
     }
 }

@@ -74,8 +74,7 @@ namespace LambdaGUI.LambdaTokens
                 }
                 else if (last is IManyDoBlockItem many)
                 {
-                    string binds = Strings.Join(many.Parameters.Select(p => p.Name.Else("?")), ", ");
-                    return " → " + binds;
+                    return " → " + Strings.Join(many.Parameters.Select(p => p.Name.Else("?")), ", ");
                 }
             }
             return "";

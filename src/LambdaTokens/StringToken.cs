@@ -26,9 +26,9 @@ namespace LambdaGUI.LambdaTokens
             : base(envPage, term)
         {
             ValueToken = new StringValueToken(envPage, Term.Value);
-            SetChildren(new Dummy.Token("\"", (byte)LambdaColor.String),
+            SetChildren(new Dummy.Token("\"", LambdaColor.String),
                         ValueToken,
-                        new Dummy.Token("\"", (byte)LambdaColor.String));
+                        new Dummy.Token("\"", LambdaColor.String));
         }
 
         public override TokenOptions GetChildOptions(LambdaToken child)
